@@ -14,13 +14,6 @@ using Debug = UnityEngine.Debug;
 namespace HolidayShared
 {
     // Christmas decorations shared by the mods: the host decides, by its setting or its date, and clients follow the host.
-    internal enum ChristmasMode
-    {
-        Auto,
-        On,
-        Off,
-    }
-
     /// <summary>
     /// Pure date rules with no game state; `Holiday` supplies the config and the clock.
     /// </summary>
