@@ -19,7 +19,7 @@ namespace HazardPay
         /// Only hulls whose exact GameObject name is matched in Default get a measured spot. Every
         /// other hull falls back to the vanilla offset.
         /// </summary>
-        internal const string Guid = "modder.lethalcompany.newship";
+        internal const string Guid = "daniel.lethalcompany.newship";
 
         private static Func<GameObject> _instance;
 
@@ -27,7 +27,7 @@ namespace HazardPay
 
         internal static void Register(Harmony harmony)
         {
-            PluginInfo info;
+            BepInEx.PluginInfo info;
             // Without the hull plugin, _instance stays null. Enabled is then false, Default gives
             // the vanilla spot and IsWall always returns false.
             if (!Chainloader.PluginInfos.TryGetValue(Guid, out info))

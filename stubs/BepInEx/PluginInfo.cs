@@ -1,0 +1,15 @@
+// Stand-in for BepInEx 5's PluginInfo: what the chainloader knows of a loaded plug-in.
+using System.Collections.Generic;
+
+namespace BepInEx
+{
+    public class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public IEnumerable<BepInDependency> Dependencies { get; internal set; }
+        public string Location { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+
+        public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
+    }
+}

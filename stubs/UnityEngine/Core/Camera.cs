@@ -1,0 +1,21 @@
+// Stand-in for UnityEngine.Camera: a Behaviour keeping its lens settings; Camera.main is the first
+// enabled camera tagged "MainCamera" on an active object, as in Unity.
+namespace UnityEngine;
+
+public class Camera : Behaviour
+{
+    public float fieldOfView { get; set; } = 60f;
+    public float nearClipPlane { get; set; } = 0.3f;
+    public float farClipPlane { get; set; } = 1000f;
+    public int cullingMask { get; set; } = -1;
+
+    public static Camera main
+    {
+        get
+        {
+            foreach (Camera cam in Object.FindObjectsOfType<Camera>())
+                if (cam.enabled && cam.CompareTag("MainCamera")) return cam;
+            return null;
+        }
+    }
+}

@@ -1,0 +1,34 @@
+// Stand-in for UnityEngine's small core enums: HideFlags, PrimitiveType, Space, SendMessageOptions.
+using System;
+
+namespace UnityEngine;
+
+[Flags]
+public enum HideFlags
+{
+    None = 0,
+    HideInHierarchy = 1,
+    HideInInspector = 2,
+    DontSaveInEditor = 4,
+    NotEditable = 8,
+    DontSaveInBuild = 16,
+    DontUnloadUnusedAsset = 32,
+    DontSave = 52,
+    HideAndDontSave = 61,
+}
+
+public enum PrimitiveType
+{
+    Sphere = 0,
+    Capsule = 1,
+    Cylinder = 2,
+    Cube = 3,
+    Plane = 4,
+    Quad = 5,
+}
+
+public enum Space
+{
+    World = 0,
+    Self = 1,
+}

@@ -1,0 +1,28 @@
+// Stand-in for UnityEngine's Vector4: a 4D vector (shader parameters, colours as vectors).
+using System;
+using System.Globalization;
+
+namespace UnityEngine;
+
+public struct Vector4 : IEquatable<Vector4>
+{
+    public float x;
+    public float y;
+    public float z;
+    public float w;
+
+    public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+
+    public float sqrMagnitude => x * x + y * y + z * z + w * w;
+
+    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
+
+    public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f;
+    public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+
+    public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
+    public override bool Equals(object other) => other is Vector4 v && Equals(v);
+    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
+
+    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
+}

@@ -1,0 +1,43 @@
+// Stand-in for the Input System's ButtonControl and KeyControl: a button pressed and released by the host.
+namespace UnityEngine.InputSystem.Controls;
+
+public class ButtonControl : InputControl
+{
+    private FrameEdge pressEdge;
+    private FrameEdge releaseEdge;
+
+    internal ButtonControl(string name, InputControl parent) : base(name, parent) { }
+
+    public bool isPressed { get; private set; }
+    public bool wasPressedThisFrame => pressEdge.IsNow();
+    public bool wasReleasedThisFrame => releaseEdge.IsNow();
+
+    public float ReadValue() => isPressed ? 1f : 0f;
+
+    public override bool IsPressed(float buttonPressPoint = 0f) => isPressed || base.IsPressed(buttonPressPoint);
+
+    // Returns whether the state changed.
+    internal bool SetPressed(bool pressed)
+    {
+        if (pressed == isPressed)
+            return false;
+        isPressed = pressed;
+        if (pressed)
+            pressEdge.Mark();
+        else
+            releaseEdge.Mark();
+        return true;
+    }
+
+    internal void ResetState()
+    {
+        isPressed = false;
+        pressEdge.Clear();
+        releaseEdge.Clear();
+    }
+}
+
+public class KeyControl : ButtonControl
+{
+    internal KeyControl(string name, InputControl parent) : base(name, parent) { }
+}
