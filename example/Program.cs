@@ -39,11 +39,19 @@ public static class Host
         UnityEngine.Engine.Run(60);
     }
 
+    /// <summary>Arguments: the optional plug-ins to load (all by default), and "--root DIR" for an
+    /// existing BepInEx folder (a fresh one by default).</summary>
     public static int Main(string[] args)
     {
         BepInEx.Logging.Logger.Echo = true;
         var root = Path.Combine(Path.GetTempPath(), "hazardpay-example");
-        if (Directory.Exists(root)) Directory.Delete(root, true);
+        int at = Array.IndexOf(args, "--root");
+        if (at >= 0 && at + 1 < args.Length)
+        {
+            root = args[at + 1];
+            args = args.Where((_, i) => i != at && i != at + 1).ToArray();
+        }
+        else if (Directory.Exists(root)) Directory.Delete(root, true);
         Load(root, args.Length > 0 ? args : Optional);
         HostOnShip();
         return 0;

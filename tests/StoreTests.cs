@@ -1,0 +1,60 @@
+using System.Linq;
+using Unity.Collections;
+using Unity.Netcode;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace HazardPay.Tests;
+
+public class StoreTests
+{
+    [Fact]
+    public void ItemsAreNetworkPrefabsWithStableIdsAndSoldUnderTheirWordsAtTheConfiguredPrices()
+    {
+        Session.Start();
+        var prefabs = NetworkManager.Singleton.NetworkConfig.Prefabs.Prefabs.Select(p => p.Prefab).ToList();
+        var terminal = Object.FindObjectOfType<Terminal>();
+        var buy = terminal.terminalNodes.allKeywords.Single(k => k.word == "buy");
+        var info = terminal.terminalNodes.allKeywords.Single(k => k.word == "info");
+
+        void Check(UnityEngine.GameObject prefab, string name, string word, int price)
+        {
+            Assert.Contains(prefab, prefabs);
+            var hash = typeof(NetworkObject).GetField("GlobalObjectIdHash", HarmonyLib.AccessTools.all)
+                .GetValue(prefab.GetComponent<NetworkObject>());
+            Assert.Equal(Registry.StableHash("prirovan.jalritor." + prefab.name), hash);
+            Assert.Equal(price, terminal.buyableItemsList.Single(i => i.itemName == name).creditsWorth);
+            Assert.Contains(buy.compatibleNouns, n => n.noun.word == word);
+            Assert.Contains(info.compatibleNouns, n => n.noun.word == word);
+        }
+
+        Assert.Equal(5, Registry.WeaponPrefabs.Count);
+        Assert.Equal(3, Registry.AmmoPrefabs.Count);
+        foreach (var k in Catalog.Weapons)
+            Check(Registry.WeaponPrefabs[k], Catalog.Name(k), Catalog.Word(k), k == WeaponKind.Handgun ? 250 : Rules.DefaultPrice(k));
+        foreach (var k in Catalog.Ammo)
+            Check(Registry.AmmoPrefabs[k], Catalog.Name(k), Catalog.Word(k), Rules.DefaultPrice(k));
+        terminal.Type("buy sidearm");
+        Assert.Contains("$250", terminal.currentText);
+    }
+
+    [Fact]
+    public void HostPriceChangeReachesTheStoreAndTheClients()
+    {
+        Session.Start();
+        NetworkManager.Singleton.ConnectRemoteClient(7);
+        CustomMessagingManager.Outbox.Clear();
+        var entry = Plugin.WeaponPrice[WeaponKind.Pump];
+        try
+        {
+            entry.Value = 999;
+
+            var terminal = Object.FindObjectOfType<Terminal>();
+            Assert.Equal(999, terminal.buyableItemsList.Single(i => i.itemName == Catalog.Name(WeaponKind.Pump)).creditsWorth);
+            var sent = CustomMessagingManager.Outbox.Last(m => m.Name == "zenlebex.hazardpay.config" && m.To == 7);
+            var values = Settings.Values.Read(new FastBufferReader(sent.Bytes, Allocator.Temp));
+            Assert.Equal(999, values.WeaponPrices[WeaponKind.Pump]);
+        }
+        finally { entry.Value = Rules.DefaultPrice(WeaponKind.Pump); }
+    }
+}
