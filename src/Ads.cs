@@ -61,6 +61,9 @@ internal static class Ads
         _pitch = _yaw = 0f;
     }
 
+    // Drops the view kick not yet handed out, and its settling.
+    internal static void DropLook() => _pitch = _yaw = _settle = 0f;
+
     internal static void Tick(GunItem gun, bool aiming)
     {
         var pose = Get(gun);

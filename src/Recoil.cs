@@ -14,11 +14,11 @@ internal static class Recoil
 
     internal static void Tick(PlayerControllerB p)
     {
-        // Taken before the checks below, so recoil pending while dead or busy is dropped, not
-        // saved up.
+        // Taken before the checks below, so recoil pending while dead or busy is dropped with its
+        // settling, not saved up.
         Ads.TakeLook(Time.deltaTime, out float p_, out float y_);
         if (p_ == 0 && y_ == 0) return;                                       // nothing pending — the common case
-        if (p == null || p.isPlayerDead || p.inTerminalMenu || p.inSpecialInteractAnimation || p.gameplayCamera == null) return;
+        if (p == null || p.isPlayerDead || p.inTerminalMenu || p.inSpecialInteractAnimation || p.gameplayCamera == null) { Ads.DropLook(); return; }
 
         // Writes straight into the player's own pitch field.
         ref float up = ref CameraUp(p);

@@ -498,6 +498,11 @@ public static class GameWorld
         type.name = enemyName;
         type.enemyName = enemyName;
         type.canBeStunned = canBeStunned;
+        // The type's prefab: an inactive object whose EnemyAI keeps the starting health, as the game's does.
+        var prefab = new GameObject(enemyName + "Prefab");
+        prefab.SetActive(false);
+        prefab.AddComponent<EnemyAI>().enemyHP = hp;
+        type.enemyPrefab = prefab;
         var enemy = new GameObject(enemyName) { layer = 19, tag = "Enemy" };
         enemy.transform.position = position;
         enemy.AddComponent<NetworkObject>();

@@ -1,5 +1,5 @@
 // Stand-in for the game's PlayerControllerB: a player's state, its item slots (grab, switch, pocket, drop,
-// destroy), damage and death, and the input handlers that reach the held item. Interact_performed,
+// destroy), damage and death, the body's holding-layer weights, and the input handlers that reach the held item. Interact_performed,
 // ClickHoldInteraction and SetHoverTipAndCurrentInteractTrigger read the field `twoHanded` directly (ldarg.0;
 // ldfld twoHanded), as the game's IL does, for the plug-in's transpiler.
 using System;
@@ -71,11 +71,12 @@ public class PlayerControllerB : NetworkBehaviour
     public Vector2 lookInput;
 
     // For a reader: each input handler that ran (by name), the damage taken, the look sensitivity the
-    // last look used, and the special animation updates sent.
+    // last look used, the walking speed the last Update had, and the special animation updates sent.
     public readonly List<string> HandlersRun = new List<string>();
     public readonly List<(int Damage, CauseOfDeath Cause, Vector3 Force)> DamageTaken =
         new List<(int Damage, CauseOfDeath Cause, Vector3 Force)>();
     public int LastLookSensitivity;
+    public float LastMovementSpeed;
     public readonly List<(bool Special, short YVal, float Timed, bool ClimbingLadder)> SpecialAnimationUpdates =
         new List<(bool Special, short YVal, float Timed, bool ClimbingLadder)>();
 
@@ -132,7 +133,9 @@ public class PlayerControllerB : NetworkBehaviour
 
     private void Update()
     {
+        if (isPlayerControlled && !isPlayerDead) UpperBodyLayers();
         if (!IsLocalPlayer || !isPlayerControlled || isPlayerDead) return;
+        LastMovementSpeed = movementSpeed;
         if (!inTerminalMenu) targetFOV = isSprinting ? 68f : 66f;
         if (gameplayCamera != null)
             gameplayCamera.fieldOfView = Mathf.Lerp(gameplayCamera.fieldOfView, targetFOV, 6f * Time.deltaTime);
@@ -140,6 +143,19 @@ public class PlayerControllerB : NetworkBehaviour
         isHoldingInteract = _interact != null && _interact.IsPressed();
         SetHoverTipAndCurrentInteractTrigger();
         ClickHoldInteraction();
+    }
+
+    // The body's holding layers ease in while an item is held; a one-handed item leaves the two-handed layer at 0.
+    private float upperBodyAnimationsWeight;
+
+    private void UpperBodyLayers()
+    {
+        if (playerBodyAnimator == null) return;
+        upperBodyAnimationsWeight = Mathf.Lerp(upperBodyAnimationsWeight, isHoldingObject ? 1f : 0f, 25f * Time.deltaTime);
+        float w = upperBodyAnimationsWeight;
+        playerBodyAnimator.SetLayerWeight(playerBodyAnimator.GetLayerIndex("HoldingItemsRightHand"), w);
+        playerBodyAnimator.SetLayerWeight(playerBodyAnimator.GetLayerIndex("HoldingItemsBothHands"),
+            !isHoldingObject || twoHandedAnimation ? w : Mathf.Abs(w - 1f));
     }
 
     private void LateUpdate()
@@ -208,8 +224,6 @@ public class PlayerControllerB : NetworkBehaviour
     private void QEItemInteract_performed(InputAction.CallbackContext context)
     {
         HandlersRun.Add(nameof(QEItemInteract_performed));
-        if (!IsLocalPlayer || !equippedUsableItemQE || !CanUseItem()) return;
-        currentlyHeldObjectServer.ItemInteractLeftRightOnClient(context.ReadValue<float>() > 0f);
     }
 
     private void InspectItem_performed(InputAction.CallbackContext context)

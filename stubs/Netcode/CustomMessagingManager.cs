@@ -29,6 +29,9 @@ public class CustomMessagingManager
     readonly NetworkManager m_NetworkManager;
     readonly Dictionary<string, HandleNamedMessageDelegate> m_Handlers = new Dictionary<string, HandleNamedMessageDelegate>();
 
+    // For a reader: the names that have a handler on this manager now.
+    public IReadOnlyCollection<string> HandlerNames => m_Handlers.Keys;
+
     internal CustomMessagingManager(NetworkManager networkManager)
     {
         m_NetworkManager = networkManager;

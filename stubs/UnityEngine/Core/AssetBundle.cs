@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.AssetBundle. The stand-in bundle is a plain text file, one asset a line,
 // "Type Name" ('#' starts a comment). Each asset is a blank placeholder built on load: a GameObject
-// prefab (outside the scene; "GameObject Name Comp1 Comp2..." also gives it those components), or any
-// other UnityEngine.Object type of that name, named Name.
+// prefab (outside the scene; "GameObject Name Comp1 Comp2..." also gives it those components, and
+// "BoxCollider=cx,cy,cz/sx,sy,sz" a box with that center and size), or any other UnityEngine.Object
+// type of that name, named Name.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,11 +59,23 @@ public class AssetBundle : Object
         {
             var go = new GameObject(assetName);
             go.m_IsAsset = true;
-            foreach (string componentName in componentNames)
+            foreach (string entry in componentNames)
             {
+                string[] spec = entry.Split('=');
+                string componentName = spec[0];
                 Type componentType = FindType(componentName);
-                if (componentType != null && typeof(Component).IsAssignableFrom(componentType)) go.AddComponent(componentType);
-                else Debug.LogWarning("AssetBundle: unknown component '" + componentName + "' on " + assetName + ".");
+                if (componentType == null || !typeof(Component).IsAssignableFrom(componentType))
+                {
+                    Debug.LogWarning("AssetBundle: unknown component '" + componentName + "' on " + assetName + ".");
+                    continue;
+                }
+                Component component = go.AddComponent(componentType);
+                if (spec.Length > 1 && component is BoxCollider box)
+                {
+                    float[] v = spec[1].Split(',', '/').Select(f => float.Parse(f, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    box.center = new Vector3(v[0], v[1], v[2]);
+                    box.size = new Vector3(v[3], v[4], v[5]);
+                }
             }
             return go;
         }

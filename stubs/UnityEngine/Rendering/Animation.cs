@@ -1,8 +1,8 @@
 // Stand-in for UnityEngine's animation types: Animator, RuntimeAnimatorController, AnimatorOverrideController,
 // AnimationClip, AnimatorControllerParameter(Type), AnimatorStateInfo, AnimatorCullingMode, AnimationCurve and
 // Keyframe. Nothing moves: a controller is plain data (parameters, layers, states with clips) that a test or the
-// game stand-in fills, and the Animator keeps each parameter's value, each layer's weight and state, and the
-// triggers it was given.
+// game stand-in fills, and the Animator keeps each parameter's value, each layer's weight and state, the
+// triggers it was given and the parameter writes asked of it.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -194,6 +194,8 @@ namespace UnityEngine
 
         // Stand-in: every trigger set, by name, in order (a reader checks what fired).
         [System.NonSerialized] public readonly List<string> Triggered = new List<string>();
+        // Stand-in: the id (name hash) of every parameter write asked for, in order, whether the controller has it or not.
+        [System.NonSerialized] public readonly List<int> Writes = new List<int>();
 
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.CullUpdateTransforms;
@@ -266,6 +268,7 @@ namespace UnityEngine
 
         public void SetTrigger(int id)
         {
+            Writes.Add(id);
             AnimatorControllerParameter p = Param(id);
             if (p == null || p.type != AnimatorControllerParameterType.Trigger || !Live) return;
             _values[id] = 1f;
@@ -384,6 +387,7 @@ namespace UnityEngine
         // Writes go only to a parameter of that type, and only while the animator plays.
         private void Set(int id, float value, AnimatorControllerParameterType type)
         {
+            Writes.Add(id);
             AnimatorControllerParameter p = Param(id);
             if (p == null || p.type != type || !Live) return;
             _values[id] = value;
