@@ -92,15 +92,6 @@ public class MultiplayerTests
         }
     }
 
-    // Ends the hosted session (with what it spawned and its remote clients) and hosts a new one a moment later.
-    static void Rehost(NetworkManager host)
-    {
-        host.Shutdown();
-        Engine.Run(20);
-        host.StartHost();
-        Engine.Run(20);
-    }
-
     // Joins a client session (client id 1) on a manager of its own, then hosts the ship's session again.
     static void AsClient(Action body)
     {
@@ -118,7 +109,7 @@ public class MultiplayerTests
             client.Shutdown();
             Engine.Run(20);
             Object.Destroy(client.gameObject);
-            Rehost(host);
+            Session.Rejoin(host, true);
         }
     }
 
@@ -239,6 +230,7 @@ public class MultiplayerTests
     public void HostChecksSwingSafetyReloadPoseAndOverheatAgainstTheHolderAppliesAndSendsThemOn()
     {
         Session.Start();
+        CustomMessagingManager.Outbox.Clear();
         var box = Spawn<AmmoBox>(Rounds);
         var gun = Spawn<PistolItem>(Pistol);
         var bat = Spawn<BatItem>(Bat);
@@ -287,7 +279,7 @@ public class MultiplayerTests
         finally
         {
             Leave(a, b, c);
-            Rehost(Nm);
+            Session.Rejoin(Nm, true);
         }
     }
 
@@ -320,7 +312,7 @@ public class MultiplayerTests
         finally
         {
             Leave(a, b);
-            Rehost(Nm);
+            Session.Rejoin(Nm, true);
         }
 
         AsClient(() =>

@@ -68,19 +68,10 @@ public class RackTests
         var network = NetworkManager.Singleton;
         CustomMessagingManager.Deliver("zenlebex.hazardpay.hello", 1, Array.Empty<byte>());
         var config = CustomMessagingManager.Outbox.Last(m => m.Name == "zenlebex.hazardpay.config").Bytes;
-        network.Shutdown();
-        Engine.Step();
-        network.StartClient();
-        Engine.Step();
+        Session.Rejoin(network, false);
         CustomMessagingManager.Deliver("zenlebex.hazardpay.config", 0, config);
         try { body(); }
-        finally
-        {
-            network.Shutdown();
-            Engine.Step();
-            network.StartHost();
-            Engine.Step();
-        }
+        finally { Session.Rejoin(network, true); }
     }
 
     [Fact]

@@ -176,15 +176,6 @@ public class ReloadTests
         return item;
     }
 
-    // Leaves the session (a frame passes, so the plug-in sees it end) and starts the next one.
-    static void Rejoin(Func<bool> start)
-    {
-        NetworkManager.Singleton.Shutdown();
-        Engine.Step();
-        start();
-        Engine.Step();
-    }
-
     static void Destroy(params Component[] items)
     {
         foreach (var i in items) UnityEngine.Object.Destroy(i.gameObject);
@@ -250,7 +241,7 @@ public class ReloadTests
 
             ulong id = onShotgun.NetworkObjectId;
             byte[] sync = onShotgun.NetworkObject.WriteSync();
-            Rejoin(nm.StartClient);
+            Session.Rejoin(nm, false);
             var joined = UnityEngine.Object.Instantiate(GameWorld.PrefabFor("Shotgun"));
             joined.SetActive(true);
             joined.GetComponent<NetworkObject>().SpawnAsClient(id, sync);
@@ -260,7 +251,7 @@ public class ReloadTests
         {
             setting.Value = was;
             Destroy(made.Where(i => i != null).ToArray());
-            if (!nm.IsServer) Rejoin(nm.StartHost);
+            if (!nm.IsServer) Session.Rejoin(nm, true);
         }
     }
 }

@@ -32,4 +32,17 @@ internal static class Session
 
     /// <summary>Makes sure the session is up.</summary>
     internal static void Start() { }
+
+    /// <summary>
+    /// Leaves the manager's session and starts the next one as host or client, with frames between,
+    /// so the plugin sees the first end before the next begins.
+    /// </summary>
+    internal static void Rejoin(Unity.Netcode.NetworkManager manager, bool asHost)
+    {
+        manager.Shutdown();
+        UnityEngine.Engine.Run(20);
+        if (asHost) manager.StartHost();
+        else manager.StartClient();
+        UnityEngine.Engine.Run(20);
+    }
 }
