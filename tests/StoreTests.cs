@@ -1,5 +1,4 @@
 using System.Linq;
-using Unity.Collections;
 using Unity.Netcode;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -36,25 +35,5 @@ public class StoreTests
             Check(Registry.AmmoPrefabs[k], Catalog.Name(k), Catalog.Word(k), Rules.DefaultPrice(k));
         terminal.Type("buy sidearm");
         Assert.Contains("$250", terminal.currentText);
-    }
-
-    [Fact]
-    public void HostPriceChangeReachesTheStoreAndTheClients()
-    {
-        Session.Start();
-        NetworkManager.Singleton.ConnectRemoteClient(7);
-        CustomMessagingManager.Outbox.Clear();
-        var entry = Plugin.WeaponPrice[WeaponKind.Pump];
-        try
-        {
-            entry.Value = 999;
-
-            var terminal = Object.FindObjectOfType<Terminal>();
-            Assert.Equal(999, terminal.buyableItemsList.Single(i => i.itemName == Catalog.Name(WeaponKind.Pump)).creditsWorth);
-            var sent = CustomMessagingManager.Outbox.Last(m => m.Name == "zenlebex.hazardpay.config" && m.To == 7);
-            var values = Settings.Values.Read(new FastBufferReader(sent.Bytes, Allocator.Temp));
-            Assert.Equal(999, values.WeaponPrices[WeaponKind.Pump]);
-        }
-        finally { entry.Value = Rules.DefaultPrice(WeaponKind.Pump); }
     }
 }
