@@ -231,13 +231,14 @@ public class ReloadTests
 
             // Scrap kept from an earlier round (loaded without data) stays on, whatever the setting.
             offShotgun.shellsLoaded = 1;
-            var saved = GameWorld.Save().Single(s => s.Position == offShotgun.transform.position);
+            var saves = GameWorld.Save();
+            var saved = new[] { offShotgun, onShotgun }.Select(g => saves.Single(s => s.Position == g.transform.position));
             made.AddRange(GameWorld.Load(new[] { new GameWorld.SavedItem { ItemName = "Shotgun" } }));
             setting.Value = false;
-            made.AddRange(GameWorld.Load(new[] { saved }));
-            var (kept, loaded) = ((ShotgunItem)made[4], (ShotgunItem)made[5]);
+            made.AddRange(GameWorld.Load(saved.ToArray()));
+            var (kept, loaded, loadedOn) = ((ShotgunItem)made[4], (ShotgunItem)made[5], (ShotgunItem)made[6]);
             Assert.True(kept.safetyOn);
-            Assert.Equal((false, 1), (loaded.safetyOn, loaded.shellsLoaded));
+            Assert.Equal((false, 1, true), (loaded.safetyOn, loaded.shellsLoaded, loadedOn.safetyOn));
 
             ulong id = onShotgun.NetworkObjectId;
             byte[] sync = onShotgun.NetworkObject.WriteSync();

@@ -17,7 +17,7 @@ public class ShotgunItem : GrabbableObject
 {
     public int gunCompatibleAmmoID = 1410;
     public int shellsLoaded = 2;
-    public bool safetyOn;
+    public bool safetyOn = true;
     public bool isReloading;
     public AudioSource gunAudio;
     public AudioSource gunShootAudio;
