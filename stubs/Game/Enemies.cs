@@ -25,7 +25,6 @@ public class EnemyAI : NetworkBehaviour
     public int enemyHP = 3;
     public bool isEnemyDead;
     public bool isInsidePlayerShip;
-    public bool isOutside;
     public float stunNormalizedTimer;
     public PlayerControllerB stunnedByPlayer;
 

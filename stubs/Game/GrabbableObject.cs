@@ -25,7 +25,6 @@ public class GrabbableObject : NetworkBehaviour
     public bool isPocketed;
     public bool isBeingUsed;
     public bool isHeld;
-    public bool isHeldByEnemy;
     public bool heldByPlayerOnServer;
     public float useCooldown;
     public float currentUseCooldown;
@@ -199,15 +198,6 @@ public class GrabbableObject : NetworkBehaviour
         if (propColliders == null) propColliders = GetComponentsInChildren<Collider>();
         foreach (Collider c in propColliders)
             if (c != null) c.enabled = enable;
-    }
-
-    public virtual void SetScrapValue(int setValueTo)
-    {
-        scrapValue = setValueTo;
-        ScanNodeProperties node = GetComponentInChildren<ScanNodeProperties>();
-        if (node == null) return;
-        node.scrapValue = setValueTo;
-        node.subText = $"Value: ${setValueTo}";
     }
 
     // The item leaves the hand for good (used up): it is despawned on the host, destroyed elsewhere.

@@ -13,8 +13,6 @@ public class InteractEvent
 
     public void AddListener(Action<PlayerControllerB> call) => _listeners.Add(call);
 
-    public void RemoveListener(Action<PlayerControllerB> call) => _listeners.Remove(call);
-
     public void Invoke(PlayerControllerB player)
     {
         foreach (Action<PlayerControllerB> call in _listeners.ToArray()) call(player);
@@ -30,7 +28,6 @@ public class InteractTrigger : MonoBehaviour
     public float timeToHold = 0.5f;
     public bool specialCharacterAnimation;
     public bool isBeingHeldByPlayer;
-    public bool isPlayingSpecialAnimation;
     public string hoverTip = "Interact : [E]";
     public string disabledHoverTip = "";
     public InteractEvent onInteract = new InteractEvent();

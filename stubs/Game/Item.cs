@@ -24,9 +24,6 @@ public class Item : ScriptableObject
     public bool itemIsTrigger;
     public bool automaticallySetUsingPower = true;
     public bool syncUseFunction;
-    public bool syncGrabFunction;
-    public bool syncDiscardFunction;
-    public bool syncInteractLRFunction;
     public bool saveItemVariable;
     public bool canBeGrabbedBeforeGameStart;
     public bool itemSpawnsOnGround = true;
@@ -39,24 +36,14 @@ public class Item : ScriptableObject
     public string[] toolTips = new string[0];
 
     public string grabAnim;
-    public string useAnim;
-    public string pocketAnim;
-    public float grabAnimationTime;
 
     public Vector3 rotationOffset;
     public Vector3 positionOffset;
-    public Vector3 restingRotation;
     public float verticalOffset;
-    public int floorYOffset;
-
-    public AudioClip grabSFX;
-    public AudioClip dropSFX;
-    public AudioClip pocketSFX;
 }
 
 public class ItemGroup : ScriptableObject
 {
-    public string itemSpawnTypeName;
 }
 
 public class AllItemsList : ScriptableObject
@@ -82,8 +69,4 @@ public class ScanNodeProperties : MonoBehaviour
     public string subText;
     public int scrapValue;
     public int nodeType;
-    public int maxRange = 80;
-    public int minRange = 5;
-    public bool requiresLineOfSight = true;
-    public int creatureScanID = -1;
 }

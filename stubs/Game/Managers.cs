@@ -145,7 +145,6 @@ public class IngamePlayerSettings : MonoBehaviour
     public class Settings
     {
         public int lookSensitivity = 10;
-        public bool invertYAxis;
     }
 
     public static IngamePlayerSettings Instance;
@@ -165,8 +164,6 @@ public class GameNetworkManager : MonoBehaviour
     public static GameNetworkManager Instance;
     public PlayerControllerB localPlayerController;
     public bool isHostingGame;
-    public int gameVersionNum = 64;
-    public bool disableSteam = true;
 
     private void Awake()
     {

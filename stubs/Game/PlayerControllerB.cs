@@ -48,11 +48,9 @@ public class PlayerControllerB : NetworkBehaviour
     public float targetFOV = 66f;
     private float cameraUp;
     public float movementSpeed = 4.6f;
-    public float sprintMultiplier = 1f;
     public Vector3 externalForceAutoFade;
 
     public bool isSprinting;
-    public bool isCrouching;
     public bool isClimbingLadder;
     public bool inSpecialInteractAnimation;
     public bool isGrabbingObjectAnimation;

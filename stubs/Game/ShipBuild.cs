@@ -55,7 +55,6 @@ public class PlaceableShipObject : MonoBehaviour
     public bool AllowPlacementOnWalls;
     public bool AllowPlacementOnCounters;
     public bool overrideWallOffset;
-    public bool inUse;
 }
 
 public class ShipBuildModeManager : NetworkBehaviour

@@ -23,8 +23,6 @@ public class StartOfRound : NetworkBehaviour
     public bool inShipPhase = true;
     public bool hangarDoorsClosed = true;
     public bool localPlayerUsingController;
-    public int randomMapSeed;
-    public int collidersAndRoomMask = 2304;
     public int collidersAndRoomMaskAndDefault = 2305;
 
     // For a reader: the server calls this peer made (name and arguments), as a host would receive them.
@@ -124,7 +122,6 @@ public class UnlockableItem
     public int maxNumber = 1;
     public bool hasBeenUnlockedByPlayer;
     public bool alreadyUnlocked;
-    public bool unlockedInChallengeFile;
     public bool spawnPrefab = true;
 }
 

@@ -142,13 +142,9 @@ public class TerminalNode : ScriptableObject
     public bool isConfirmationNode;
     public bool buyUnlockable;
     public int shipUnlockableID = -1;
-    public bool returnFromStorage;
-    public int buyRerouteToMoon = -1;
-    public int displayPlanetInfo = -1;
     public string creatureName = "";
     public bool overrideOptions;
     public CompatibleNoun[] terminalOptions = new CompatibleNoun[0];
-    public string terminalEvent = "";
 }
 
 public class TerminalKeyword : ScriptableObject
@@ -158,7 +154,6 @@ public class TerminalKeyword : ScriptableObject
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
     public TerminalNode specialKeywordResult;
     public TerminalKeyword defaultVerb;
-    public bool accessTerminalObjects;
 }
 
 [Serializable]

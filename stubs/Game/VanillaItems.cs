@@ -106,9 +106,7 @@ public class GunAmmo : GrabbableObject
 
 public class FlashlightItem : GrabbableObject
 {
-    public bool usingPlayerHelmetLight;
     public int flashlightTypeID;
-    public Light flashlightBulb;
 }
 
 public class WalkieTalkie : GrabbableObject

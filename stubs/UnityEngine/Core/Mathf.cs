@@ -58,13 +58,6 @@ public static class Mathf
         return (float)Math.Pow(value, 0.45454545f);
     }
 
-    public static float GammaToLinearSpace(float value)
-    {
-        if (value <= 0.04045f) return value / 12.92f;
-        if (value < 1f) return (float)Math.Pow((value + 0.055f) / 1.055f, 2.4f);
-        return (float)Math.Pow(value, 2.2f);
-    }
-
     // Classic 2D Perlin noise, scaled to about 0..1 as Unity's is.
     public static float PerlinNoise(float x, float y)
     {

@@ -36,10 +36,6 @@ public class Object
         set => m_HideFlags = value;
     }
 
-    public int GetInstanceID() => m_InstanceID;
-
-    internal bool IsAlive => !m_Destroyed;
-
     // A shallow copy with fresh engine bookkeeping, used by Instantiate for non-GameObject objects.
     internal Object CloneShallow()
     {

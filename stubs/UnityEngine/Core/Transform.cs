@@ -185,13 +185,6 @@ public class Transform : Component, IEnumerable
         else rotation = q * rotation;
     }
 
-    public void RotateAround(Vector3 point, Vector3 axis, float angle)
-    {
-        Quaternion q = Quaternion.AngleAxis(angle, axis);
-        position = point + q * (position - point);
-        rotation = q * rotation;
-    }
-
     public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
 
     public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);

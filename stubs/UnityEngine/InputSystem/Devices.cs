@@ -19,16 +19,6 @@ public class Keyboard : InputDevice
     public static Keyboard current => InputSystem.keyboard;
 
     protected override InputControl MakeChild(string childName) => new KeyControl(childName, this);
-
-    private KeyControl Key(string keyName) => (KeyControl)Find(keyName, create: true);
-
-    public KeyControl qKey => Key("q");
-    public KeyControl eKey => Key("e");
-    public KeyControl rKey => Key("r");
-    public KeyControl spaceKey => Key("space");
-    public KeyControl escapeKey => Key("escape");
-    public KeyControl leftShiftKey => Key("leftShift");
-    public KeyControl leftCtrlKey => Key("leftCtrl");
 }
 
 public class Mouse : InputDevice
@@ -58,5 +48,4 @@ public class Gamepad : InputDevice
     public ButtonControl rightTrigger => Button("rightTrigger");
     public ButtonControl leftShoulder => Button("leftShoulder");
     public ButtonControl rightShoulder => Button("rightShoulder");
-    public ButtonControl startButton => Button("start");
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Input System's InputAction (with its CallbackContext): bindings to control paths,
-// press/release state per frame, and started/performed/canceled callbacks while enabled.
+// press state per frame, and started/performed/canceled callbacks while enabled.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -10,7 +10,6 @@ public class InputAction
 {
     private readonly List<InputBinding> bindingList = new List<InputBinding>();
     private FrameEdge pressEdge;
-    private FrameEdge releaseEdge;
     private float startTime;
 
     public InputAction(string name = null, InputActionType type = default, string binding = null,
@@ -58,8 +57,6 @@ public class InputAction
         }
     }
 
-    public bool triggered => WasPerformedThisFrame();
-
     public void Enable()
     {
         if (enabled)
@@ -83,7 +80,6 @@ public class InputAction
     }
 
     public bool WasPressedThisFrame() => enabled && pressEdge.IsNow();
-    public bool WasReleasedThisFrame() => enabled && releaseEdge.IsNow();
     public bool WasPerformedThisFrame() => WasPressedThisFrame();
 
     public bool IsPressed()
@@ -174,7 +170,6 @@ public class InputAction
         }
 
         activeControl = null;
-        releaseEdge.Mark();
         if (type == InputActionType.PassThrough)
             Fire(performed, InputActionPhase.Performed, control);
         else
@@ -195,7 +190,6 @@ public class InputAction
     {
         activeControl = null;
         pressEdge.Clear();
-        releaseEdge.Clear();
         if (enabled)
             phase = InputActionPhase.Waiting;
     }

@@ -21,8 +21,6 @@ public class InputControl
 
     public string path => parent == null ? "/" + name : parent.path + "/" + name;
 
-    public string displayName => InputControlPath.DisplayName(device?.layout, RelativePath());
-
     public virtual bool IsPressed(float buttonPressPoint = 0f)
     {
         foreach (InputControl child in children)
@@ -59,13 +57,6 @@ public class InputControl
     }
 
     protected virtual InputControl MakeChild(string childName) => new Controls.ButtonControl(childName, this);
-
-    private string RelativePath()
-    {
-        if (this is InputDevice || parent == null)
-            return name;
-        return parent is InputDevice ? name : parent.RelativePath() + "/" + name;
-    }
 
     public override string ToString() => path;
 }

@@ -75,17 +75,6 @@ public struct Bounds : IEquatable<Bounds>
             && point.z >= lo.z && point.z <= hi.z;
     }
 
-    public bool Intersects(Bounds bounds)
-    {
-        Vector3 lo = min;
-        Vector3 hi = max;
-        Vector3 otherLo = bounds.min;
-        Vector3 otherHi = bounds.max;
-        return lo.x <= otherHi.x && hi.x >= otherLo.x
-            && lo.y <= otherHi.y && hi.y >= otherLo.y
-            && lo.z <= otherHi.z && hi.z >= otherLo.z;
-    }
-
     public Vector3 ClosestPoint(Vector3 point)
     {
         Vector3 lo = min;

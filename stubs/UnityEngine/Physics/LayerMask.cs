@@ -24,8 +24,6 @@ public struct LayerMask
 
     public static implicit operator LayerMask(int intVal) => new LayerMask { _mask = intVal };
 
-    public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
-
     public static int NameToLayer(string layerName)
     {
         if (string.IsNullOrEmpty(layerName))

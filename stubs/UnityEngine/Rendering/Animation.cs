@@ -60,7 +60,6 @@ namespace UnityEngine
     {
         // Stand-in: a blank clip is a second long unless the filler says otherwise.
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
     }
 
     public class RuntimeAnimatorController : Object
@@ -133,8 +132,6 @@ namespace UnityEngine
         internal override RuntimeAnimatorController Definition => _base != null ? _base.Definition : this;
 
         private List<AnimationClip> Originals() => _base != null ? new List<AnimationClip>(_base.animationClips) : new List<AnimationClip>();
-
-        public int overridesCount => Originals().Count;
 
         // The base's clips with each override in place of its original.
         public override AnimationClip[] animationClips
@@ -233,7 +230,6 @@ namespace UnityEngine
             }
         }
 
-        public int parameterCount => _params.Count;
         public int layerCount => _layers.Count;
 
         public static int StringToHash(string name)
@@ -278,7 +274,6 @@ namespace UnityEngine
         public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => Set(id, 0f, AnimatorControllerParameterType.Trigger);
 
-        public string GetLayerName(int layerIndex) => _layers[layerIndex].Name;
         public int GetLayerIndex(string layerName) => _layers.FindIndex(l => l.Name == layerName);
         public float GetLayerWeight(int layerIndex) => _layers[layerIndex].Weight;
 
@@ -431,22 +426,5 @@ namespace UnityEngine
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        // Straight lines between keys, held flat beyond the ends.
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time <= keys[i].time)
-                {
-                    Keyframe a = keys[i - 1], b = keys[i];
-                    float span = b.time - a.time;
-                    return span > 0f ? a.value + (b.value - a.value) * (time - a.time) / span : b.value;
-                }
-            }
-            return keys[keys.Length - 1].value;
-        }
     }
 }

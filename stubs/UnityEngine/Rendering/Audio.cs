@@ -89,7 +89,6 @@ namespace UnityEngine
         // A clone starts with its own empty list and is not playing.
         [System.NonSerialized] public readonly List<PlayedClip> Played = new List<PlayedClip>();
         [System.NonSerialized] private bool _playing;
-        [System.NonSerialized] private bool _paused;
         [System.NonSerialized] private float _startedAt;
 
         // One custom curve per AudioSourceCurveType, kept as copies.
@@ -112,7 +111,7 @@ namespace UnityEngine
         {
             get
             {
-                if (!_playing || _paused || clip == null) return false;
+                if (!_playing || clip == null) return false;
                 if (loop) return true;
                 float speed = Mathf.Abs(pitch);
                 return speed > 0f && UnityEngine.Time.time - _startedAt < clip.length / speed;
@@ -123,7 +122,6 @@ namespace UnityEngine
         {
             if (clip == null) return;
             _playing = true;
-            _paused = false;
             _startedAt = UnityEngine.Time.time;
             Record(clip, volume, false);
         }
@@ -131,12 +129,6 @@ namespace UnityEngine
         public void Stop()
         {
             _playing = false;
-            _paused = false;
-        }
-
-        public void Pause()
-        {
-            if (_playing) _paused = true;
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);

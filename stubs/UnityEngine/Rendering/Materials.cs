@@ -88,16 +88,6 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public string[] shaderKeywords
-        {
-            get => new List<string>(_keywords).ToArray();
-            set
-            {
-                _keywords.Clear();
-                if (value != null) _keywords.UnionWith(value);
-            }
-        }
-
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public bool HasProperty(int nameID) =>
@@ -125,16 +115,12 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) _tags.Remove(tag);
             else _tags[tag] = val;
         }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") =>
-            _tags.TryGetValue(tag, out string v) ? v : defaultValue;
     }
 
     // Per-renderer overrides: a renderer keeps its own copy, so what is set is what is read back.
@@ -230,25 +216,11 @@ namespace UnityEngine
             _pixels[y * width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return _pixels[y * width + x];
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             if (colors == null || colors.Length < _pixels.Length)
                 throw new System.ArgumentException("Texture2D.SetPixels32: array is too small");
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = colors[i];
-        }
-
-        public Color32[] GetPixels32()
-        {
-            var result = new Color32[_pixels.Length];
-            for (int i = 0; i < _pixels.Length; i++) result[i] = _pixels[i];
-            return result;
         }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => appliedCount++;

@@ -77,7 +77,6 @@ namespace UnityEngine
         private MinMaxCurve _size = 1f;
 
         [field: System.NonSerialized] public bool isPlaying { get; private set; }
-        public bool isStopped => !isPlaying;
 
         // Not simulated: what was emitted since the last clear, capped at maxParticles.
         [field: System.NonSerialized] public int particleCount { get; private set; }
@@ -203,10 +202,8 @@ namespace UnityEngine
 
             public bool enabled { get => _ps._emissionEnabled; set => _ps._emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => _ps._rateOverTime; set => _ps._rateOverTime = value; }
-            public int burstCount => _ps._bursts.Length;
 
             public void SetBursts(Burst[] bursts) => _ps._bursts = bursts != null ? (Burst[])bursts.Clone() : new Burst[0];
-            public Burst GetBurst(int index) => _ps._bursts[index];
         }
 
         public struct ShapeModule

@@ -152,12 +152,6 @@ namespace UnityEngine
 
         public Vector3 GetPosition(int index) => _positions[index];
 
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) return;
-            System.Array.Copy(positions, _positions, System.Math.Min(positions.Length, _positions.Length));
-        }
-
         // The widths are the ends of the width curve, scaled by widthMultiplier, as in Unity.
         public float widthMultiplier { get; set; } = 1f;
 

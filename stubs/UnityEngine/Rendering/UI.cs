@@ -17,17 +17,11 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
     }
 
-    // The screen the game would draw to: 1920x1080 unless a test sets another resolution.
+    // The screen the game would draw to: 1920x1080.
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     // A Transform with a 2D layout rectangle. Only the fields are kept; nothing is laid out.
@@ -84,7 +78,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -97,27 +90,7 @@ namespace UnityEngine.UI
             Filled = 3
         }
 
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
-        }
-
-        private float _fillAmount = 1f;
-
-        public Sprite sprite { get; set; }
         public Type type { get; set; } = Type.Simple;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
-        public bool preserveAspect { get; set; }
-
-        public float fillAmount
-        {
-            get => _fillAmount;
-            set => _fillAmount = Mathf.Clamp01(value);
-        }
     }
 
     public class RawImage : MaskableGraphic

@@ -4,13 +4,11 @@ namespace UnityEngine.InputSystem.Controls;
 public class ButtonControl : InputControl
 {
     private FrameEdge pressEdge;
-    private FrameEdge releaseEdge;
 
     internal ButtonControl(string name, InputControl parent) : base(name, parent) { }
 
     public bool isPressed { get; private set; }
     public bool wasPressedThisFrame => pressEdge.IsNow();
-    public bool wasReleasedThisFrame => releaseEdge.IsNow();
 
     public float ReadValue() => isPressed ? 1f : 0f;
 
@@ -24,8 +22,6 @@ public class ButtonControl : InputControl
         isPressed = pressed;
         if (pressed)
             pressEdge.Mark();
-        else
-            releaseEdge.Mark();
         return true;
     }
 
@@ -33,7 +29,6 @@ public class ButtonControl : InputControl
     {
         isPressed = false;
         pressEdge.Clear();
-        releaseEdge.Clear();
     }
 }
 
