@@ -229,7 +229,8 @@ public class ReloadTests
             var offShotgun = New<ShotgunItem>("Shotgun", 1f);
             Assert.Equal((true, true, false, false), (onGun.SafetyOn, onShotgun.safetyOn, offGun.SafetyOn, offShotgun.safetyOn));
 
-            // Scrap kept from an earlier round (loaded without data) stays on, whatever the setting.
+            // Scrap kept from an earlier round (loaded without data) stays on, whatever the setting;
+            // a saved shotgun loads with its own safety, off or on.
             offShotgun.shellsLoaded = 1;
             var saves = GameWorld.Save();
             var saved = new[] { offShotgun, onShotgun }.Select(g => saves.Single(s => s.Position == g.transform.position));
