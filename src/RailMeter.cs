@@ -83,10 +83,11 @@ internal static class RailMeter
         }
         if (_root == null) Build();
         if (!_root.activeSelf) _root.SetActive(true);
-        // Our canvas has no scaler of its own, so scale it by hand to keep the meter's size on a
-        // high-res display. Normalised to 1080p, floored at 1.
+        // Our canvas has no scaler of its own and the engine drives its root transform, so scale
+        // the bars by hand to keep the meter's size on a high-res display. Normalised to 1080p,
+        // floored at 1.
         float scale = Mathf.Max(1f, Screen.height / 1080f);
-        _root.transform.localScale = Vector3.one * scale;
+        _root.transform.GetChild(0).localScale = Vector3.one * scale;
 
         float charge = gun.MeterCharge, heat = gun.MeterHeat, lock_ = gun.LockLeft;
         float t = Time.time;

@@ -181,6 +181,7 @@ internal static class Scope
         float aspect = Screen.height > 0 ? (float)Screen.width / Screen.height : 16f / 9f;
         if (_canvas != null && Mathf.Abs(aspect - _overlayAspect) > 0.01f)
         {
+            Object.Destroy(_canvas.GetComponentInChildren<RawImage>(true).texture);
             Object.Destroy(_canvas);
             _canvas = null;
         }
