@@ -33,24 +33,24 @@ internal static class Hits
         List<HitInfo> list = new List<HitInfo>();
         // Hits are sorted by distance because RaycastAll returns them unordered. The loop breaks
         // at the first hit that classifies, so a bullet never passes through anything.
-        foreach (RaycastHit item in from h in Physics.RaycastAll(origin, dir, range, Mask, QueryTriggerInteraction.Collide)
+        foreach (RaycastHit hit in from h in Physics.RaycastAll(origin, dir, range, Mask, QueryTriggerInteraction.Collide)
             orderby h.distance
             select h)
         {
-            if (!(item.collider == null) && !Own(item.transform, shooter, gun))
+            if (!(hit.collider == null) && !Own(hit.transform, shooter, gun))
             {
-                Target target = Classify(item, shooter);
+                Target target = Classify(hit, shooter);
                 if (target == Target.None)
                 {
                     continue;
                 }
                 if (target == Target.World)
                 {
-                    list.Add(WorldHit(item));
+                    list.Add(WorldHit(hit));
                 }
                 else
                 {
-                    Apply(item, target, force, dir, shooter, playerDamage, CauseOfDeath.Gunshots, Vector3.zero, -1, null, list);
+                    Apply(hit, target, force, dir, shooter, playerDamage, CauseOfDeath.Gunshots, Vector3.zero, -1, null, list);
                 }
                 break;
             }
@@ -77,20 +77,20 @@ internal static class Hits
         int dmg = Rules.BatPlayerDamage(full);
         bool stun = full && Settings.Current.BatStun;
         // The sphere starts 0.4 m to the swinger's right, with a 0.9 m radius and a 1.9 m reach.
-        List<RaycastHit> list2 = (from h in Physics.SphereCastAll(eye + right * 0.4f, 0.9f, fwd, 1.9f, Mask, QueryTriggerInteraction.Collide)
+        List<RaycastHit> sorted = (from h in Physics.SphereCastAll(eye + right * 0.4f, 0.9f, fwd, 1.9f, Mask, QueryTriggerInteraction.Collide)
             orderby h.distance
             select h).ToList();
-        HashSet<EnemyAI> hit = new HashSet<EnemyAI>();
+        HashSet<EnemyAI> enemies = new HashSet<EnemyAI>();
         bool playerTaken = false;
         bool blocked = false;
-        StartOfRound instance = StartOfRound.Instance;
-        foreach (RaycastHit item in list2)
+        StartOfRound round = StartOfRound.Instance;
+        foreach (RaycastHit hit in sorted)
         {
-            if (item.collider == null || Own(item.transform, swinger, bat))
+            if (hit.collider == null || Own(hit.transform, swinger, bat))
             {
                 continue;
             }
-            Target target = Classify(item, swinger);
+            Target target = Classify(hit, swinger);
             if (target == Target.None)
             {
                 continue;
@@ -102,7 +102,7 @@ internal static class Hits
                 // the eye is clear.
                 if (!blocked && list.Count == 0)
                 {
-                    list.Add(WorldHit(item));
+                    list.Add(WorldHit(hit));
                 }
                 blocked = true;
                 continue;
@@ -110,21 +110,21 @@ internal static class Hits
             // SphereCastAll gives colliders that already overlap at the sweep start a zero point,
             // so they skip this line-of-sight test. Everything else must be visible from the eye,
             // not just inside the sphere.
-            if (item.point != Vector3.zero && Physics.Linecast(eye, item.point, out var _, instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            if (hit.point != Vector3.zero && Physics.Linecast(eye, hit.point, out var _, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
                 continue;
             }
             if (target == Target.Enemy)
             {
-                EnemyAI enemyAI = item.transform.GetComponent<EnemyAICollisionDetect>()?.mainScript;
+                EnemyAI enemyAI = hit.transform.GetComponent<EnemyAICollisionDetect>()?.mainScript;
                 // Several colliders can share one EnemyAI, so each enemy takes one hit per swing.
                 // With the hangar doors shut, an enemy on the other side of the ship boundary from
                 // the swinger is skipped.
-                if (enemyAI == null || enemyAI.isEnemyDead || hit.Contains(enemyAI) || (instance.hangarDoorsClosed && enemyAI.isInsidePlayerShip != swinger.isInHangarShipRoom))
+                if (enemyAI == null || enemyAI.isEnemyDead || enemies.Contains(enemyAI) || (round.hangarDoorsClosed && enemyAI.isInsidePlayerShip != swinger.isInHangarShipRoom))
                 {
                     continue;
                 }
-                hit.Add(enemyAI);
+                enemies.Add(enemyAI);
             }
             else if (target == Target.Player)
             {
@@ -135,7 +135,7 @@ internal static class Hits
                 }
                 playerTaken = true;
             }
-            RaycastHit raycastHit = item;
+            RaycastHit raycastHit = hit;
             Target archetype = target;
             int force = f;
             Vector3 forward = fwd;
@@ -165,10 +165,10 @@ internal static class Hits
     internal static List<HitInfo> Cone(GrabbableObject gun, PlayerControllerB shooter, Vector3 origin, Vector3 dir)
     {
         List<HitInfo> list = new List<HitInfo>();
-        StartOfRound instance = StartOfRound.Instance;
+        StartOfRound round = StartOfRound.Instance;
         // Only this centre ray makes a wall impact. The overlap candidates never classify as
         // World, because ClassifyCollider has no World result.
-        if (Physics.Raycast(origin, dir, out var hitInfo, 30f, instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(origin, dir, out var hitInfo, 30f, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
         {
             list.Add(WorldHit(hitInfo));
         }
@@ -214,7 +214,7 @@ internal static class Hits
             Collider collider = entry.Item2;
             Target target = entry.Item3;
             Vector3 center = collider.bounds.center;
-            if (Physics.Linecast(origin, center, out var _, instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+            if (Physics.Linecast(origin, center, out var _, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
                 continue;
             }
@@ -264,7 +264,7 @@ internal static class Hits
     internal static List<HitInfo> Beam(GrabbableObject gun, PlayerControllerB shooter, Vector3 origin, Vector3 dir)
     {
         List<HitInfo> list = new List<HitInfo>();
-        StartOfRound instance = StartOfRound.Instance;
+        StartOfRound round = StartOfRound.Instance;
         IOrderedEnumerable<RaycastHit> hits = from h in Physics.RaycastAll(origin, dir, 80f, Mask, QueryTriggerInteraction.Collide)
             orderby h.distance
             select h;
@@ -274,40 +274,40 @@ internal static class Hits
         int walls = 0;
         Vector3 end = origin + dir * 80f;
         Collider lastWall = null;
-        foreach (RaycastHit item in hits)
+        foreach (RaycastHit hit in hits)
         {
-            if (item.collider == null || Own(item.transform, shooter, gun))
+            if (hit.collider == null || Own(hit.transform, shooter, gun))
             {
                 continue;
             }
-            Target target = Classify(item, shooter);
+            Target target = Classify(hit, shooter);
             if (target == Target.None)
             {
                 continue;
             }
             if (target == Target.World)
             {
-                if (item.collider == lastWall)
+                if (hit.collider == lastWall)
                 {
                     continue;
                 }
                 // The beam passes through at most one wall, and only if it is 0.6 m thick or less.
                 // Terrain, anything under the elevator, a second wall or a thicker wall ends the
                 // beam at that point.
-                bool stop = item.collider is TerrainCollider || (instance.elevatorTransform != null && item.transform.IsChildOf(instance.elevatorTransform)) || walls >= 1 || Thickness(item, dir) > 0.6f;
-                list.Add(WorldHit(item));
+                bool stop = hit.collider is TerrainCollider || (round.elevatorTransform != null && hit.transform.IsChildOf(round.elevatorTransform)) || walls >= 1 || Thickness(hit, dir) > 0.6f;
+                list.Add(WorldHit(hit));
                 if (stop)
                 {
-                    end = item.point;
+                    end = hit.point;
                     break;
                 }
                 walls++;
-                lastWall = item.collider;
+                lastWall = hit.collider;
                 continue;
             }
             if (target == Target.Enemy)
             {
-                EnemyAI enemyAI = item.transform.GetComponent<EnemyAICollisionDetect>()?.mainScript;
+                EnemyAI enemyAI = hit.transform.GetComponent<EnemyAICollisionDetect>()?.mainScript;
                 if (enemyAI == null || enemyAI.isEnemyDead)
                 {
                     continue;
@@ -317,17 +317,17 @@ internal static class Hits
                     continue;
                 }
             }
-            else if (target == Target.Player && !players.Add(item.transform.GetComponent<PlayerControllerB>()))
+            else if (target == Target.Player && !players.Add(hit.transform.GetComponent<PlayerControllerB>()))
             {
                 continue;
             }
-            Apply(item, target, Rules.RailForce(struck), dir, shooter, 100, CauseOfDeath.Blast, Vector3.zero, -1, null, list);
+            Apply(hit, target, Rules.RailForce(struck), dir, shooter, 100, CauseOfDeath.Blast, Vector3.zero, -1, null, list);
             struck++;
             // The beam stops after its third struck target. Each successive target gets force from
             // Rules.RailForce(struck).
             if (struck >= 3)
             {
-                end = item.point;
+                end = hit.point;
                 break;
             }
         }
@@ -366,10 +366,10 @@ internal static class Hits
         {
             return Target.Enemy;
         }
-        PlayerControllerB component = transform.GetComponent<PlayerControllerB>();
-        if (component != null)
+        PlayerControllerB player = transform.GetComponent<PlayerControllerB>();
+        if (player != null)
         {
-            if (!(component == shooter) && !component.isPlayerDead && component.isPlayerControlled)
+            if (!(player == shooter) && !player.isPlayerDead && player.isPlayerControlled)
             {
                 return Target.Player;
             }
@@ -417,12 +417,12 @@ internal static class Hits
         {
             return Target.Enemy;
         }
-        PlayerControllerB component = h.transform.GetComponent<PlayerControllerB>();
-        if (component != null)
+        PlayerControllerB player = h.transform.GetComponent<PlayerControllerB>();
+        if (player != null)
         {
             // The shooter, dead players and uncontrolled player bodies are ignored even when a
             // player component is present.
-            if (!(component == shooter) && !component.isPlayerDead && component.isPlayerControlled)
+            if (!(player == shooter) && !player.isPlayerDead && player.isPlayerControlled)
             {
                 return Target.Player;
             }
@@ -473,7 +473,7 @@ internal static class Hits
 
     private static void Apply(Transform tr, Vector3 point, Vector3 normal, Target target, int force, Vector3 dir, PlayerControllerB by, int playerDamage, CauseOfDeath cause, Vector3 shove, int hitId, Action<EnemyAI> onEnemy, List<HitInfo> result)
     {
-        HitInfo item = new HitInfo
+        HitInfo info = new HitInfo
         {
             Point = point,
             Normal = normal,
@@ -486,19 +486,19 @@ internal static class Hits
             switch (target)
             {
             default:
-                item.Kind = 3;
+                info.Kind = 3;
                 tr.GetComponent<IHittable>()?.Hit(force, dir, by, true, hitId);
                 break;
             case Target.Player:
             {
                 PlayerControllerB player = tr.GetComponent<PlayerControllerB>();
-                item.Kind = 2;
+                info.Kind = 2;
                 Net.HurtPlayer(player, Rules.PlayerDamage(playerDamage, Settings.FriendlyFire), dir, cause, shove);
                 break;
             }
             case Target.Enemy:
             {
-                item.Kind = 1;
+                info.Kind = 1;
                 EnemyAICollisionDetect detect = tr.GetComponent<EnemyAICollisionDetect>();
                 // The callback, used for bat stuns, runs only when the enemy's Hit reports that it
                 // took the hit.
@@ -514,7 +514,7 @@ internal static class Hits
         {
             Plugin.Log.LogWarning("HazardPay: hitting " + tr.name + " failed: " + ex.Message);
         }
-        result.Add(item);
+        result.Add(info);
     }
 
     private static HitInfo WorldHit(RaycastHit h)
@@ -623,9 +623,9 @@ internal static class Keys
                 {
                     continue;
                 }
-                bool flag = effectivePath.StartsWith("<Gamepad>") || effectivePath.StartsWith("<XInputController>") || effectivePath.StartsWith("<DualShockGamepad>");
-                bool flag2 = effectivePath.StartsWith("<Keyboard>") || effectivePath.StartsWith("<Mouse>");
-                if (usingController ? flag : flag2)
+                bool pad = effectivePath.StartsWith("<Gamepad>") || effectivePath.StartsWith("<XInputController>") || effectivePath.StartsWith("<DualShockGamepad>");
+                bool keyboardOrMouse = effectivePath.StartsWith("<Keyboard>") || effectivePath.StartsWith("<Mouse>");
+                if (usingController ? pad : keyboardOrMouse)
                 {
                     switch (effectivePath)
                     {

@@ -482,7 +482,7 @@ internal static class Net
     {
         // This is captured before the reload changes Rounds: true when the step starts from an
         // empty gun.
-        bool from = gun.Rounds == 0;
+        bool empty = gun.Rounds == 0;
         // The end time uses scaled Time.time, unlike the unscaled timer used for hello.
         HostReloads[gun] = (sender, Time.time + seconds);
         List<ulong> targets = Clients();
@@ -492,11 +492,11 @@ internal static class Net
             ulong id = gun.NetworkObjectId;
             w.WriteValueSafe(id);
             w.WriteValueSafe(seconds);
-            w.WriteValueSafe(from);
+            w.WriteValueSafe(empty);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
                 MsgReloading, targets, w, NetworkDelivery.ReliableSequenced);
         }
-        gun.OnReloading(seconds, from);
+        gun.OnReloading(seconds, empty);
     }
 
     // Called every frame while online: finish reloads whose time is up.
@@ -651,8 +651,8 @@ internal static class Net
     {
         r.ReadValueSafe(out ulong id);
         r.ReadValueSafe(out float seconds);
-        r.ReadValueSafe(out bool from);
-        Find<GunItem>(id)?.OnReloading(seconds, from);
+        r.ReadValueSafe(out bool empty);
+        Find<GunItem>(id)?.OnReloading(seconds, empty);
     }
 
     // ── client → host: swing (melee sweep runs on the host) ─────────────

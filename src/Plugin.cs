@@ -56,12 +56,12 @@ public class Plugin : BaseUnityPlugin
             ? File.ReadLines(Config.ConfigFilePath).FirstOrDefault()?.Split(' ').LastOrDefault()?.TrimStart('v') : null;
         // A missing file or an unreadable header counts as older than 0.1.14. That is harmless,
         // since only a stored middle-mouse value is changed.
-        bool pre1018 = !Version.TryParse(prior, out var v) || v < new Version(0, 1, 14);
+        bool pre0114 = !Version.TryParse(prior, out var v) || v < new Version(0, 1, 14);
 
         ReloadKey = Config.Bind("Keys (without InputUtils)", "Reload key", "<Keyboard>/r",
             "Reloads a gun. Input System path. Only used when LethalCompany InputUtils isn't installed; with it, rebind in the game's Controls menu.");
         // This must follow the Bind, because it tests the value loaded from the file.
-        if (pre1018 && ReloadKey.Value == "<Mouse>/middleButton") ReloadKey.Value = "<Keyboard>/r";
+        if (pre0114 && ReloadKey.Value == "<Mouse>/middleButton") ReloadKey.Value = "<Keyboard>/r";
 
         RackPrice = Config.Bind("Store (host)", "Gun rack price", DefaultRackPrice, "Credits for the ship's wall-mounted gun rack.");
         // Clients get the new rack price as soon as the host changes it.

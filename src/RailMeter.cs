@@ -89,7 +89,7 @@ internal static class RailMeter
         float scale = Mathf.Max(1f, Screen.height / 1080f);
         _root.transform.GetChild(0).localScale = Vector3.one * scale;
 
-        float charge = gun.MeterCharge, heat = gun.MeterHeat, lock_ = gun.LockLeft;
+        float charge = gun.MeterCharge, heat = gun.MeterHeat, lockLeft = gun.LockLeft;
         float t = Time.time;
         float ch = Mathf.Max(0f, charge);
         bool full = ch >= 1f;
@@ -107,11 +107,11 @@ internal static class RailMeter
         _chargeFill.parent.localScale = new Vector3(1f, 1f + swell * 0.8f, 1f);
 
         // Heat bar — fullness, colours, and the lockout as a solid pulsing red until it clears.
-        if (lock_ > 0f)
+        if (lockLeft > 0f)
         {
             // Length is the remaining lockout over 4, so the bar shrinks as it clears. Anything of
             // 4 or more shows full.
-            float lf = Mathf.Clamp01(lock_ / 4f);
+            float lf = Mathf.Clamp01(lockLeft / 4f);
             _heatFill.sizeDelta = new Vector2(W * lf, _heatFill.sizeDelta.y);
             // t × 4 ping-pongs over 0 to 1 to 0, giving one red-to-dark cycle every 0.5 s.
             _heatImg.color = Color.Lerp(Red, new Color(0.35f, 0.05f, 0.03f), Mathf.PingPong(t * 4f, 1f));

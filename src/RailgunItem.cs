@@ -156,9 +156,9 @@ public class RailgunItem : GunItem
         string reason = base.HostCanFire();
         if (reason != null) return reason;
         // the host's own press is timed from its local start, everyone else's from the pose echo
-        bool up = IsLocalHolder;
-        float since = up ? _chargeStart : _hostChargeSince;
-        if (!up && since < 0) return "not charged";
+        bool own = IsLocalHolder;
+        float since = own ? _chargeStart : _hostChargeSince;
+        if (!own && since < 0) return "not charged";
         // 0.9375 s is 75% of the 1.25 s charge. That leaves 0.3125 s for the pose echo to reach
         // the host late and still pass.
         if (Time.time - since < 0.9375f) return "not charged";

@@ -222,11 +222,11 @@ namespace HazardPay
                 if (k == WeaponKind.Railgun)
                 {
                     // The railgun's grip is moved onto the sniper's grip spot.
-                    var profileSphere = FindChild(model.transform, "GripR");
+                    var grip = FindChild(model.transform, "GripR");
                     // The placeholder railgun has no GripR child, so up stays zero and it sits at
                     // the trigger mark unshifted.
-                    if (profileSphere != null)
-                        up = SniperGripR - model.transform.InverseTransformPoint(profileSphere.position);
+                    if (grip != null)
+                        up = SniperGripR - model.transform.InverseTransformPoint(grip.position);
                 }
                 // up and the centre offset are in the unrolled model frame, so they are turned by
                 // the same roll before being added.

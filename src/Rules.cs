@@ -131,7 +131,7 @@ public static class Rules
     /// was loaded, one stays chambered on top of the refilled magazine. Loaded 4 with 20 spare
     /// gives 1 + 10 = 11 loaded; loaded 0 with 5 spare gives 5.
     /// </summary>
-    public static (int loadedAfter, int spareAfter) PistolReloadResult(int loaded, int spare)
+    public static (int loadedAfter, int debit) PistolReloadResult(int loaded, int spare)
     {
         loaded = System.Math.Max(0, System.Math.Min(loaded, PistolMag + 1));
         spare = System.Math.Max(0, spare);
@@ -173,7 +173,7 @@ public static class Rules
     {
         2 => 7,
         1 => 12,
-        0 => PistolPlayerDamage,
+        0 => 20,
         _ => 0,
     };
     /// <summary>
@@ -186,20 +186,19 @@ public static class Rules
 
     /// <summary>
     /// Force steps down with distance: 5 up to 4 m, 4 up to 8, 3 up to 14, 2 up to 22 and 1 up to
-    /// 30, then 0. The last two bounds come from PistolNoise and PumpRange, so changing either
-    /// constant moves them.
+    /// 30, then 0. The last bound comes from PumpRange, so changing that constant moves it.
     /// </summary>
     public static int PumpForce(float metres) =>
         metres <= 4f ? 5 :
         metres <= 8f ? 4 :
         metres <= 14f ? 3 :
-        metres <= PistolNoise ? 2 :
-        metres <= PumpRange ? PistolForce : 0;
+        metres <= 22f ? 2 :
+        metres <= PumpRange ? 1 : 0;
 
     public static int PumpPlayerDamage(float metres) =>
         metres <= 6f ? 100 :
         metres <= 12f ? 60 :
-        metres <= SniperAimFov ? 30 :
+        metres <= 20f ? 30 :
         metres <= PumpRange ? 10 : 0;
 
     public struct RecoilKick

@@ -20,7 +20,7 @@ public class SniperItem : GunItem
     /// </summary>
     protected override float AimSensitivity => Mathf.Clamp(0.35f * Plugin.ScopeSensitivity.Value / 0.75f, 0.1f, 1f);
     protected override float AimWalk => 0.6f;
-    protected override bool CanReload(int spare) => Rules.SniperStep(Rounds, spare).Item1 > 0;
+    protected override bool CanReload(int spare) => Rules.SniperStep(Rounds, spare).seconds > 0;
 
     internal override List<HitInfo> HostShoot(PlayerControllerB shooter, Vector3 origin, Vector3 dir, bool aimed)
     {
@@ -29,15 +29,15 @@ public class SniperItem : GunItem
         return Hits.Bullet(this, shooter, origin, d, 200f, 7, 100);
     }
 
-    internal override float HostReloadSeconds(int spare) => Rules.SniperStep(Rounds, spare).Item1;
+    internal override float HostReloadSeconds(int spare) => Rules.SniperStep(Rounds, spare).seconds;
     internal override void HostFinishReload(PlayerControllerB holder)
     {
         // Counts the holder's ammo now rather than trusting the spare from when the step began.
         // The amount Take actually returns is added, capped at Capacity.
-        int n = Rules.SniperStep(Rounds, Ammo.Count(holder, AmmoType)).Item2;
+        int n = Rules.SniperStep(Rounds, Ammo.Count(holder, AmmoType)).add;
         if (n > 0) Rounds = Mathf.Min(Capacity, Rounds + Ammo.Take(holder, AmmoType, n));
     }
-    internal override float HostNextReloadSeconds(int spare) => Rules.SniperStep(Rounds, spare).Item1;
+    internal override float HostNextReloadSeconds(int spare) => Rules.SniperStep(Rounds, spare).seconds;
 
     protected override void AfterShot(ulong shooter, bool mine)
     {
