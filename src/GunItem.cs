@@ -36,7 +36,7 @@ namespace HazardPay
         protected virtual float AimWalk => 1f;                            // movement while aiming (1 = Vanilla's)
         protected virtual bool SteppedReload => false;                    // reload can be interrupted
         protected virtual bool SharesAim => false;                        // other clients see the aim pose
-        internal override System.Nullable<WeaponKind> AnimKind => Kind;
+        internal override WeaponKind? AnimKind => Kind;
         internal AmmoKind AmmoType => Catalog.AmmoFor(Kind);
         internal bool Aiming { get; private set; }
         internal bool Reloading => _reloadUntil > Time.time;

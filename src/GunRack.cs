@@ -206,8 +206,7 @@ internal static class GunRack
     private static void PrepareMount(AutoParentToShip __instance)
     {
         if (!__instance.TryGetComponent(out GunRackMount mount)) return;
-        float y;
-        RackHulls.Default(out __instance.positionOffset, out y);
+        RackHulls.Default(out __instance.positionOffset, out float y);
         mount.CheckAfterRefit = RackHulls.Enabled;
         __instance.rotationOffset = new Vector3(0f, y, 0f);
         var index = Index;

@@ -37,7 +37,7 @@ internal static class Hits
             orderby h.distance
             select h)
         {
-            if (!(hit.collider == null) && !Own(hit.transform, shooter, gun))
+            if (hit.collider != null && !Own(hit.transform, shooter, gun))
             {
                 Target target = Classify(hit, shooter);
                 if (target == Target.None)
@@ -135,29 +135,8 @@ internal static class Hits
                 }
                 playerTaken = true;
             }
-            RaycastHit raycastHit = hit;
-            Target archetype = target;
-            int force = f;
-            Vector3 forward = fwd;
-            PlayerControllerB by = swinger;
-            int playerDamage = dmg;
-            CauseOfDeath cause = CauseOfDeath.Bludgeoning;
-            Vector3 shove = fwd * 3f;
-            int hitId = 1;
-            Action<EnemyAI> onEnemy;
-            if (!stun)
-            {
-                onEnemy = null;
-            }
-            else
-            {
-                // Stun attempts happen only on full swings with BatStun enabled.
-                onEnemy = delegate(EnemyAI e)
-                {
-                    StunIfSmall(e, swinger);
-                };
-            }
-            Apply(raycastHit, archetype, force, forward, by, playerDamage, cause, shove, hitId, onEnemy, list);
+            // Stun attempts happen only on full swings with BatStun enabled.
+            Apply(hit, target, f, fwd, swinger, dmg, CauseOfDeath.Bludgeoning, fwd * 3f, 1, stun ? e => StunIfSmall(e, swinger) : null, list);
         }
         return list;
     }
@@ -174,7 +153,7 @@ internal static class Hits
         }
         float minDot = Mathf.Cos(0.12217305f);
         Collider[] colliders = Physics.OverlapSphere(origin, 30f, Mask, QueryTriggerInteraction.Collide);
-        List<(float, Collider, Target)> candidates = new List<(float, Collider, Target)>();
+        List<(float distance, Collider collider, Target target)> candidates = new List<(float, Collider, Target)>();
         HashSet<EnemyAI> enemies = new HashSet<EnemyAI>();
         HashSet<PlayerControllerB> players = new HashSet<PlayerControllerB>();
         HashSet<Transform> others = new HashSet<Transform>();
@@ -206,13 +185,10 @@ internal static class Hits
             }
         }
         int enemyCount = 0;
-        foreach (var entry in from x in candidates
-            orderby x.Item1
+        foreach (var (distance, collider, target) in from x in candidates
+            orderby x.distance
             select x)
         {
-            float distance = entry.Item1;
-            Collider collider = entry.Item2;
-            Target target = entry.Item3;
             Vector3 center = collider.bounds.center;
             if (Physics.Linecast(origin, center, out var _, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
             {
@@ -369,7 +345,7 @@ internal static class Hits
         PlayerControllerB player = transform.GetComponent<PlayerControllerB>();
         if (player != null)
         {
-            if (!(player == shooter) && !player.isPlayerDead && player.isPlayerControlled)
+            if (player != shooter && !player.isPlayerDead && player.isPlayerControlled)
             {
                 return Target.Player;
             }
@@ -384,7 +360,7 @@ internal static class Hits
 
     private static void StunIfSmall(EnemyAI e, PlayerControllerB by)
     {
-        if (!(e == null) && !e.isEnemyDead && !(e.enemyType == null) && e.enemyType.canBeStunned && Rules.BatStuns(true, PrefabHpOf(e)))
+        if (e != null && !e.isEnemyDead && e.enemyType != null && e.enemyType.canBeStunned && Rules.BatStuns(true, PrefabHpOf(e)))
         {
             Net.StunEnemy(e, 0.6f, by);
         }
@@ -404,15 +380,14 @@ internal static class Hits
         // Takes the HP from the prefab, including inactive children, so a damaged enemy still
         // reads at full size. The first value found for each EnemyType is kept in PrefabHp from
         // then on.
-        EnemyAI prefabAi = ((enemyType.enemyPrefab != null) ? enemyType.enemyPrefab.GetComponentInChildren<EnemyAI>(true) : null);
-        value = ((prefabAi != null) ? prefabAi.enemyHP : e.enemyHP);
+        EnemyAI prefabAi = enemyType.enemyPrefab != null ? enemyType.enemyPrefab.GetComponentInChildren<EnemyAI>(true) : null;
+        value = prefabAi != null ? prefabAi.enemyHP : e.enemyHP;
         PrefabHp[enemyType] = value;
         return value;
     }
 
     private static Target Classify(RaycastHit h, PlayerControllerB shooter)
     {
-        GameObject gameObject = h.collider.gameObject;
         if (h.transform.GetComponent<EnemyAICollisionDetect>() != null)
         {
             return Target.Enemy;
@@ -422,7 +397,7 @@ internal static class Hits
         {
             // The shooter, dead players and uncontrolled player bodies are ignored even when a
             // player component is present.
-            if (!(player == shooter) && !player.isPlayerDead && player.isPlayerControlled)
+            if (player != shooter && !player.isPlayerDead && player.isPlayerControlled)
             {
                 return Target.Player;
             }
@@ -438,7 +413,7 @@ internal static class Hits
         {
             return Target.None;
         }
-        int layer = gameObject.layer;
+        int layer = h.collider.gameObject.layer;
         if (layer != RoomLayer && layer != CollidersLayer && layer != 0)
         {
             return Target.None;
@@ -468,7 +443,7 @@ internal static class Hits
     {
         // Zero point or normal, as from an overlap at cast start, falls back to the transform
         // position and the reversed shot direction.
-        Apply(point: ((!(h.point == Vector3.zero)) ? h.point : h.transform.position), normal: ((!(h.normal == Vector3.zero)) ? h.normal : (-dir)), tr: h.transform, target: target, force: force, dir: dir, by: by, playerDamage: playerDamage, cause: cause, shove: shove, hitId: hitId, onEnemy: onEnemy, result: result);
+        Apply(h.transform, h.point != Vector3.zero ? h.point : h.transform.position, h.normal != Vector3.zero ? h.normal : -dir, target, force, dir, by, playerDamage, cause, shove, hitId, onEnemy, result);
     }
 
     private static void Apply(Transform tr, Vector3 point, Vector3 normal, Target target, int force, Vector3 dir, PlayerControllerB by, int playerDamage, CauseOfDeath cause, Vector3 shove, int hitId, Action<EnemyAI> onEnemy, List<HitInfo> result)
@@ -520,7 +495,7 @@ internal static class Hits
     private static HitInfo WorldHit(RaycastHit h)
     {
         short surface = -1;
-        FootstepSurface[] surfaces = ((StartOfRound.Instance != null) ? StartOfRound.Instance.footstepSurfaces : null);
+        FootstepSurface[] surfaces = StartOfRound.Instance != null ? StartOfRound.Instance.footstepSurfaces : null;
         string tag = h.collider.gameObject.tag;
         if (surfaces != null)
         {
@@ -554,7 +529,7 @@ internal static class Hits
         // Cross with up is zero for straight vertical aim, hence the fallback axis. The shot is
         // tilted by up to degrees, then spun a random amount around the aim line.
         Vector3 cross = Vector3.Cross(dir, Vector3.up);
-        Vector3 axis = (cross.sqrMagnitude > 0.0001f ? cross : Vector3.right);
+        Vector3 axis = cross.sqrMagnitude > 0.0001f ? cross : Vector3.right;
         Vector3 rotated = Quaternion.AngleAxis(Random.Range(0f, 360f), dir) * (Quaternion.AngleAxis(Random.Range(0f, degrees), axis) * dir);
         return rotated.normalized;
     }
@@ -598,7 +573,7 @@ internal static class Keys
     internal static string Label(string actionName, string fallback)
     {
         InputActionAsset actions = InputSystem.actions;
-        return Label((actions != null) ? actions.FindAction(actionName, false) : null, fallback, actionName);
+        return Label(actions != null ? actions.FindAction(actionName, false) : null, fallback, actionName);
     }
 
     internal static string Label(InputAction action, string fallback, string what = null)
@@ -646,7 +621,7 @@ internal static class Keys
                         continue;
                     }
                     // Single-character names are upper-cased, so "q" shows as "Q".
-                    return (text.Length == 1) ? text.ToUpperInvariant() : text;
+                    return text.Length == 1 ? text.ToUpperInvariant() : text;
                 }
             }
         }

@@ -271,13 +271,11 @@ internal static class Net
     {
         NetworkManager nm = NetworkManager.Singleton;
         using FastBufferWriter w = new FastBufferWriter(8 + items.Count * 16, Allocator.Temp, 65536);
-        int n = items.Count;
-        w.WriteValueSafe(n);
+        w.WriteValueSafe(items.Count);
         foreach (HazardItem i in items)
         {
             i.GetState(out int mag, out int safety);
-            ulong id = i.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(i.NetworkObjectId);
             w.WriteValueSafe(mag);
             w.WriteValueSafe(safety);
         }
@@ -328,8 +326,7 @@ internal static class Net
         if (IsHost) { HostFire(gun, shotId, origin, dir, aimed, 0UL); return; }
         Send(MsgFire, 0UL, w =>
         {
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
             w.WriteValueSafe(shotId);
             w.WriteValueSafe(origin);
             w.WriteValueSafe(dir);
@@ -378,8 +375,7 @@ internal static class Net
         if (targets.Count > 0)
         {
             using FastBufferWriter w = new FastBufferWriter(64 + hits.Count * 32, Allocator.Temp, 8192);
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
             // The sender id travels with the shot so clients know who fired; 0 means the host.
             w.WriteValueSafe(sender);
             w.WriteValueSafe(shotId);
@@ -389,8 +385,7 @@ internal static class Net
             w.WriteValueSafe(mag);
             w.WriteValueSafe(safety);
             // The hit count is one byte, and the client reads exactly that many entries back.
-            byte n = (byte)hits.Count;
-            w.WriteValueSafe(n);
+            w.WriteValueSafe((byte)hits.Count);
             foreach (HitInfo h in hits) h.Write(w);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
                 MsgShot, targets, w, NetworkDelivery.ReliableSequenced);
@@ -427,8 +422,7 @@ internal static class Net
         if (IsHost) { HostSafety(gun, on, 0UL); return; }
         Send(MsgSafety, 0UL, w =>
         {
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
             w.WriteValueSafe(on);
         });
     }
@@ -454,8 +448,7 @@ internal static class Net
         if (IsHost) { HostReload(gun, 0UL); return; }
         Send(MsgReload, 0UL, w =>
         {
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
         });
     }
 
@@ -489,8 +482,7 @@ internal static class Net
         if (targets.Count > 0)
         {
             using FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp);
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
             w.WriteValueSafe(seconds);
             w.WriteValueSafe(empty);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
@@ -536,8 +528,7 @@ internal static class Net
         if (IsHost) { HostReloadStop(gun, 0UL); return; }
         Send(MsgReloadStop, 0UL, w =>
         {
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
         });
     }
 
@@ -566,8 +557,7 @@ internal static class Net
         if (IsHost) { HostPose(item, flags, 0UL); return; }
         Send(MsgPose, 0UL, w =>
         {
-            ulong id = item.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(item.NetworkObjectId);
             w.WriteValueSafe(flags);
         });
     }
@@ -616,8 +606,7 @@ internal static class Net
         if (IsHost) { HostOverheat(gun, 0UL); return; }
         Send(MsgOverheat, 0UL, w =>
         {
-            ulong id = gun.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(gun.NetworkObjectId);
         });
     }
 
@@ -663,8 +652,7 @@ internal static class Net
         if (IsHost) { HostSwing(bat, full, eye, forward, right, 0UL); return; }
         Send(MsgSwing, 0UL, w =>
         {
-            ulong id = bat.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(bat.NetworkObjectId);
             w.WriteValueSafe(full);
             w.WriteValueSafe(eye);
             w.WriteValueSafe(forward);
@@ -700,12 +688,10 @@ internal static class Net
         if (targets.Count > 0)
         {
             using FastBufferWriter w = new FastBufferWriter(32 + hits.Count * 32, Allocator.Temp, 8192);
-            ulong id = bat.NetworkObjectId;
-            w.WriteValueSafe(id);
+            w.WriteValueSafe(bat.NetworkObjectId);
             w.WriteValueSafe(sender);
             w.WriteValueSafe(full);
-            byte n = (byte)hits.Count;
-            w.WriteValueSafe(n);
+            w.WriteValueSafe((byte)hits.Count);
             foreach (HitInfo h in hits) h.Write(w);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
                 MsgSwung, targets, w, NetworkDelivery.ReliableSequenced);

@@ -27,10 +27,9 @@ namespace HazardPay
 
         internal static void Register(Harmony harmony)
         {
-            BepInEx.PluginInfo info;
             // Without the hull plugin, _instance stays null. Enabled is then false, Default gives
             // the vanilla spot and IsWall always returns false.
-            if (!Chainloader.PluginInfos.TryGetValue(Guid, out info))
+            if (!Chainloader.PluginInfos.TryGetValue(Guid, out BepInEx.PluginInfo info))
             {
                 return;
             }
@@ -105,10 +104,8 @@ namespace HazardPay
             {
                 return;
             }
-            Vector3 position;
-            float yaw;
             // This is computed once, and every rack gets the same spot.
-            Default(out position, out yaw);
+            Default(out Vector3 position, out float yaw);
             foreach (GunRackMount mount in UnityEngine.Object.FindObjectsOfType<GunRackMount>())
             {
                 AutoParentToShip parent = mount.parentObject;

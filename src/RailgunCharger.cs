@@ -46,17 +46,15 @@ namespace HazardPay
         // hovering over the trigger of an item charger.
         private static bool HandsFullAtTrigger(PlayerControllerB player)
         {
-            RailgunItem gun;
             // Free hands and any other two-handed item give the vanilla value.
-            if (!player.twoHanded || (gun = player.currentlyHeldObjectServer as RailgunItem) == null)
+            if (!player.twoHanded || player.currentlyHeldObjectServer is not RailgunItem)
             {
                 return player.twoHanded;
             }
             InteractTrigger trigger = player.hoveringOverTrigger;
-            ItemCharger charger;
             // The hands count as free only when the hovered trigger is the charger's own
             // triggerScript. Other triggers on the same object still block.
-            return trigger == null || !trigger.TryGetComponent(out charger) || charger.triggerScript != trigger;
+            return trigger == null || !trigger.TryGetComponent(out ItemCharger charger) || charger.triggerScript != trigger;
         }
     }
 }

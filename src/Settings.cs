@@ -18,22 +18,22 @@ internal static class Settings
         {
             // The field order here must match Read exactly. Counts and keys go out as single
             // bytes, so each map holds at most 255 entries and every kind must fit in a byte.
-            var ff = (byte)FriendlyFire; w.WriteValueSafe(ref ff);
-            w.WriteValueSafe(ref BatStun);
-            ff = (byte)WeaponPrices.Count; w.WriteValueSafe(ref ff);
+            w.WriteValueSafe((byte)FriendlyFire);
+            w.WriteValueSafe(BatStun);
+            w.WriteValueSafe((byte)WeaponPrices.Count);
             foreach (var kv in WeaponPrices)
             {
-                ff = (byte)kv.Key; w.WriteValueSafe(ref ff);
-                var v = kv.Value; w.WriteValueSafe(ref v);
+                w.WriteValueSafe((byte)kv.Key);
+                w.WriteValueSafe(kv.Value);
             }
-            ff = (byte)AmmoPrices.Count; w.WriteValueSafe(ref ff);
+            w.WriteValueSafe((byte)AmmoPrices.Count);
             foreach (var kv in AmmoPrices)
             {
-                ff = (byte)kv.Key; w.WriteValueSafe(ref ff);
-                var v = kv.Value; w.WriteValueSafe(ref v);
+                w.WriteValueSafe((byte)kv.Key);
+                w.WriteValueSafe(kv.Value);
             }
-            w.WriteValueSafe(ref RackPrice);
-            w.WriteValueSafe(ref GunsStartWithSafetyOff);
+            w.WriteValueSafe(RackPrice);
+            w.WriteValueSafe(GunsStartWithSafetyOff);
         }
 
         public static Values Read(FastBufferReader r)

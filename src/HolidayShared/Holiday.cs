@@ -208,8 +208,7 @@ namespace HolidayShared
 
         internal void WriteField(FastBufferWriter w)
         {
-            byte b = Field;
-            w.WriteValueSafe(in b);
+            w.WriteValueSafe(Field);
         }
 
         // A client reads the host's byte, if the host sent one.
