@@ -39,7 +39,7 @@ namespace HazardPay
             }
             if (!_winding) return;
             // For example, a 0.25s hold gives the quick swing and a 0.3s hold the full one.
-            bool full = Time.time - _windStart >= 0.3f;
+            bool full = Time.time - _windStart >= Rules.BatWindUpSeconds;
             _swing = StartCoroutine(Swing(full));
         }
 
@@ -51,7 +51,7 @@ namespace HazardPay
             p.playerBodyAnimator.SetBool("reelingUp", false);
             p.UpdateSpecialAnimationValue(true, (short)p.transform.localEulerAngles.y, 0.4f, false);
             PlayOneShot(full ? BatSounds.WhooshFull : BatSounds.WhooshQuick);
-            yield return new WaitForSeconds(0.14f);                                 // blade arrival timing
+            yield return new WaitForSeconds(Rules.BatHitDelay);                                 // blade arrival timing
             yield return new WaitForEndOfFrame();                                   // camera at its final spot for the frame
             // The hit is reported only if the same player still holds the bat in hand. Otherwise
             // the swing lands nothing.
@@ -65,7 +65,7 @@ namespace HazardPay
             if (p != null) { p.activatingItem = false; p.twoHanded = false; }
             // The cooldown counts from the end of the swing. The host allows 0.4125s between
             // accepted swings.
-            _nextSwing = Time.time + 0.41f;
+            _nextSwing = Time.time + Rules.BatRecover;
             _swing = null;
         }
 
@@ -74,7 +74,7 @@ namespace HazardPay
             base.Update();
             // Lowers by itself if the bat is no longer held locally, gets pocketed, or stays wound
             // up over 3s.
-            if (_winding && (!IsLocalHolder || isPocketed || Time.time - _windStart > 3f)) Lower();
+            if (_winding && (!IsLocalHolder || isPocketed || Time.time - _windStart > Rules.BatMaxHold)) Lower();
         }
         void Lower()
         {
@@ -121,12 +121,12 @@ namespace HazardPay
             bool landed = false;
             foreach (var h in hits)
             {
-                if (h.Kind == 0) Effects.Impact(h);
+                if (h.Kind == HitInfo.World) Effects.Impact(h);
                 else landed = true;
             }
             if (landed) PlayOneShot(BatSounds.Ting);
             if (mine && playerHeldBy != null) playerHeldBy.playerBodyAnimator.SetTrigger("shovelHit");
-            Noise(17f, 0.8f);
+            Noise(Rules.BatNoise, 0.8f);
         }
     }
 }

@@ -122,7 +122,7 @@ internal static class Effects //sets cool little tracers
     internal static void Impact(HitInfo h) // on visible impacts
     {
         // Only hits of the default Kind play a surface sound.
-        if (h.Kind != default)
+        if (h.Kind != HitInfo.World)
             return;
         StartOfRound sor = StartOfRound.Instance;
 

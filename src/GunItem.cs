@@ -256,15 +256,15 @@ namespace HazardPay
         internal bool OthersAiming { get; private set; }
         internal virtual void UpdateAnim(WeaponAnim a)
         {
-            a.Bool("Safety", SafetyOn);
+            a.Bool(WeaponAnim.Safety, SafetyOn);
             // Unconfirmed local shots count, so the empty state shows as soon as the last round is
             // fired.
-            a.Bool("Empty", Rounds - _pending <= 0);
-            a.Bool("Reloading", Reloading || Time.time < _reloadGrace);
-            a.Bool("Aim", IsLocalHolder ? Aiming : OthersAiming);
+            a.Bool(WeaponAnim.Empty, Rounds - _pending <= 0);
+            a.Bool(WeaponAnim.Reloading, Reloading || Time.time < _reloadGrace);
+            a.Bool(WeaponAnim.Aim, IsLocalHolder ? Aiming : OthersAiming);
         }
         internal virtual void AnimReloadStep(WeaponAnim a, bool first, bool empty, float seconds)
-        { a.Trigger(empty ? "ReloadEmpty" : "Reload"); }
+        { a.Trigger(empty ? WeaponAnim.ReloadEmpty : WeaponAnim.Reload); }
         // Per-gun extras for the holder's tick.
         protected virtual void LocalUpdate(PlayerControllerB p) { }
 
@@ -301,7 +301,7 @@ namespace HazardPay
             if (SafetyOn) return "safety on";
             if (Rounds <= 0) return "empty";
             if (Net.HostReloads.ContainsKey(this)) return "reloading";
-            if (Time.time - _hostLastShot < Interval * 0.75f) return "too fast";
+            if (Time.time - _hostLastShot < Interval * Rules.IntervalTolerance) return "too fast";
             return null;
         }
 
@@ -340,7 +340,7 @@ namespace HazardPay
         {
             PlayOneShot(GunSounds.ShotFor(Kind));
             Effects.MuzzleFlash(Ads.Shown(this, MuzzlePosition), transform);
-            Anim?.Trigger("Fire");                        // every watcher, predicted or not
+            Anim?.Trigger(WeaponAnim.Fire);                        // every watcher, predicted or not
         }
 
         // Every client starts the reload animation and timer.

@@ -61,7 +61,7 @@ internal static class Hits
         {
             list.Add(new HitInfo
             {
-                Kind = 0,
+                Kind = HitInfo.World,
                 Point = origin + dir * range,
                 Normal = -dir,
                 Surface = -2
@@ -77,7 +77,7 @@ internal static class Hits
         int dmg = Rules.BatPlayerDamage(full);
         bool stun = full && Settings.Current.BatStun;
         // The sphere starts 0.4 m to the swinger's right, with a 0.9 m radius and a 1.9 m reach.
-        List<RaycastHit> sorted = (from h in Physics.SphereCastAll(eye + right * 0.4f, 0.9f, fwd, 1.9f, Mask, QueryTriggerInteraction.Collide)
+        List<RaycastHit> sorted = (from h in Physics.SphereCastAll(eye + right * Rules.BatSideOffset, Rules.BatRadius, fwd, Rules.BatLength, Mask, QueryTriggerInteraction.Collide)
             orderby h.distance
             select h).ToList();
         HashSet<EnemyAI> enemies = new HashSet<EnemyAI>();
@@ -136,7 +136,7 @@ internal static class Hits
                 playerTaken = true;
             }
             // Stun attempts happen only on full swings with BatStun enabled.
-            Apply(hit, target, f, fwd, swinger, dmg, CauseOfDeath.Bludgeoning, fwd * 3f, 1, stun ? e => StunIfSmall(e, swinger) : null, list);
+            Apply(hit, target, f, fwd, swinger, dmg, CauseOfDeath.Bludgeoning, fwd * Rules.BatShove, 1, stun ? e => StunIfSmall(e, swinger) : null, list);
         }
         return list;
     }
@@ -147,12 +147,12 @@ internal static class Hits
         StartOfRound round = StartOfRound.Instance;
         // Only this centre ray makes a wall impact. The overlap candidates never classify as
         // World, because ClassifyCollider has no World result.
-        if (Physics.Raycast(origin, dir, out var hitInfo, 30f, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+        if (Physics.Raycast(origin, dir, out var hitInfo, Rules.PumpRange, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
         {
             list.Add(WorldHit(hitInfo));
         }
-        float minDot = Mathf.Cos(0.12217305f);
-        Collider[] colliders = Physics.OverlapSphere(origin, 30f, Mask, QueryTriggerInteraction.Collide);
+        float minDot = Mathf.Cos(Rules.PumpCone * Mathf.Deg2Rad);
+        Collider[] colliders = Physics.OverlapSphere(origin, Rules.PumpRange, Mask, QueryTriggerInteraction.Collide);
         List<(float distance, Collider collider, Target target)> candidates = new List<(float, Collider, Target)>();
         HashSet<EnemyAI> enemies = new HashSet<EnemyAI>();
         HashSet<PlayerControllerB> players = new HashSet<PlayerControllerB>();
@@ -172,7 +172,7 @@ internal static class Hits
             }
             Vector3 offset = closest - origin;
             float distance = offset.magnitude;
-            // Cos(0.12217305 rad), about 0.9925, keeps targets within roughly 7 degrees of the aim
+            // Cos(PumpCone in radians), about 0.9925, keeps targets within 7 degrees of the aim
             // line. The 0.01 m floor avoids dividing by a near-zero distance.
             if (distance < 0.01f || Vector3.Dot(offset / distance, dir) < minDot)
             {
@@ -199,7 +199,7 @@ internal static class Hits
                 EnemyAI enemyAI = collider.GetComponent<EnemyAICollisionDetect>()?.mainScript;
                 // The enemy enters the set before the cap is checked, so at most 4 distinct living
                 // enemies are struck, nearest first.
-                if (enemyAI == null || enemyAI.isEnemyDead || !enemies.Add(enemyAI) || enemyCount >= 4)
+                if (enemyAI == null || enemyAI.isEnemyDead || !enemies.Add(enemyAI) || enemyCount >= Rules.PumpMaxTargets)
                 {
                     continue;
                 }
@@ -228,8 +228,8 @@ internal static class Hits
         {
             list.Add(new HitInfo
             {
-                Kind = 0,
-                Point = origin + dir * 30f,
+                Kind = HitInfo.World,
+                Point = origin + dir * Rules.PumpRange,
                 Normal = -dir,
                 Surface = -2
             });
@@ -241,14 +241,14 @@ internal static class Hits
     {
         List<HitInfo> list = new List<HitInfo>();
         StartOfRound round = StartOfRound.Instance;
-        IOrderedEnumerable<RaycastHit> hits = from h in Physics.RaycastAll(origin, dir, 80f, Mask, QueryTriggerInteraction.Collide)
+        IOrderedEnumerable<RaycastHit> hits = from h in Physics.RaycastAll(origin, dir, Rules.RailRange, Mask, QueryTriggerInteraction.Collide)
             orderby h.distance
             select h;
         HashSet<EnemyAI> enemies = new HashSet<EnemyAI>();
         HashSet<PlayerControllerB> players = new HashSet<PlayerControllerB>();
         int struck = 0;
         int walls = 0;
-        Vector3 end = origin + dir * 80f;
+        Vector3 end = origin + dir * Rules.RailRange;
         Collider lastWall = null;
         foreach (RaycastHit hit in hits)
         {
@@ -270,7 +270,7 @@ internal static class Hits
                 // The beam passes through at most one wall, and only if it is 0.6 m thick or less.
                 // Terrain, anything under the elevator, a second wall or a thicker wall ends the
                 // beam at that point.
-                bool stop = hit.collider is TerrainCollider || (round.elevatorTransform != null && hit.transform.IsChildOf(round.elevatorTransform)) || walls >= 1 || Thickness(hit, dir) > 0.6f;
+                bool stop = hit.collider is TerrainCollider || (round.elevatorTransform != null && hit.transform.IsChildOf(round.elevatorTransform)) || walls >= 1 || Thickness(hit, dir) > Rules.RailWallThickness;
                 list.Add(WorldHit(hit));
                 if (stop)
                 {
@@ -297,11 +297,11 @@ internal static class Hits
             {
                 continue;
             }
-            Apply(hit, target, Rules.RailForce(struck), dir, shooter, 100, CauseOfDeath.Blast, Vector3.zero, -1, null, list);
+            Apply(hit, target, Rules.RailForce(struck), dir, shooter, Rules.RailPlayerDamage, CauseOfDeath.Blast, Vector3.zero, -1, null, list);
             struck++;
             // The beam stops after its third struck target. Each successive target gets force from
             // Rules.RailForce(struck).
-            if (struck >= 3)
+            if (struck >= Rules.RailMaxTargets)
             {
                 end = hit.point;
                 break;
@@ -311,7 +311,7 @@ internal static class Hits
         // beam stopped.
         list.Add(new HitInfo
         {
-            Kind = 0,
+            Kind = HitInfo.World,
             Point = end,
             Normal = -dir,
             Surface = -2
@@ -326,7 +326,7 @@ internal static class Hits
     /// </summary>
     private static float Thickness(RaycastHit h, Vector3 dir)
     {
-        float depth = 0.65000004f;
+        float depth = Rules.RailWallThickness + 0.05f;
         Ray ray = new Ray(h.point + dir * depth, -dir);
         if (!h.collider.Raycast(ray, out var hitInfo, depth))
         {
@@ -362,7 +362,7 @@ internal static class Hits
     {
         if (e != null && !e.isEnemyDead && e.enemyType != null && e.enemyType.canBeStunned && Rules.BatStuns(true, PrefabHpOf(e)))
         {
-            Net.StunEnemy(e, 0.6f, by);
+            Net.StunEnemy(e, Rules.BatStunSeconds, by);
         }
     }
 
@@ -461,19 +461,19 @@ internal static class Hits
             switch (target)
             {
             default:
-                info.Kind = 3;
+                info.Kind = HitInfo.Other;
                 tr.GetComponent<IHittable>()?.Hit(force, dir, by, true, hitId);
                 break;
             case Target.Player:
             {
                 PlayerControllerB player = tr.GetComponent<PlayerControllerB>();
-                info.Kind = 2;
+                info.Kind = HitInfo.Player;
                 Net.HurtPlayer(player, Rules.PlayerDamage(playerDamage, Settings.FriendlyFire), dir, cause, shove);
                 break;
             }
             case Target.Enemy:
             {
-                info.Kind = 1;
+                info.Kind = HitInfo.Enemy;
                 EnemyAICollisionDetect detect = tr.GetComponent<EnemyAICollisionDetect>();
                 // The callback, used for bat stuns, runs only when the enemy's Hit reports that it
                 // took the hit.
@@ -512,7 +512,7 @@ internal static class Hits
         }
         return new HitInfo
         {
-            Kind = 0,
+            Kind = HitInfo.World,
             Point = h.point,
             Normal = h.normal,
             Surface = surface

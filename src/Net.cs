@@ -361,7 +361,7 @@ internal static class Net
         Transform cam = holder.gameplayCamera.transform;
         // Example: an origin 5 m from the camera is replaced by the camera position; one 2 m away
         // is kept.
-        if (Vector3.Distance(origin, cam.position) > 3f) origin = cam.position;
+        if (Vector3.Distance(origin, cam.position) > Rules.MaxOriginError) origin = cam.position;
         // A direction of length 0.0316 or less (squared 0.001) falls back to the camera's forward
         // instead of being normalized.
         dir = dir.sqrMagnitude > 0.001f ? dir.normalized : cam.forward;
@@ -622,7 +622,7 @@ internal static class Net
         // Nothing happens unless HostOverheat reports an overheat. Then the holder takes 10 blast
         // damage pushed backwards.
         if (holder == null || !gun.HostOverheat()) return;
-        HurtPlayer(holder, 10, -holder.transform.forward, CauseOfDeath.Blast, Vector3.zero);
+        HurtPlayer(holder, Rules.RailOverheatDamage, -holder.transform.forward, CauseOfDeath.Blast, Vector3.zero);
         BroadcastState(gun);
         foreach (ulong id in Clients())
             Send(MsgOverheated, id, w => w.WriteValueSafe(gun.NetworkObjectId));
@@ -680,7 +680,7 @@ internal static class Net
         Transform cam = holder.gameplayCamera.transform;
         // Unlike firing, a too-distant eye replaces all three vectors with the camera's, so the
         // sweep uses one consistent frame.
-        if (Vector3.Distance(eye, cam.position) > 3f) { eye = cam.position; fwd = cam.forward; right = cam.right; }
+        if (Vector3.Distance(eye, cam.position) > Rules.MaxOriginError) { eye = cam.position; fwd = cam.forward; right = cam.right; }
 
         List<HitInfo> hits = Hits.BatSweep(bat, holder, full, eye, fwd.normalized, right.normalized);
 

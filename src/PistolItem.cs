@@ -9,24 +9,24 @@ namespace HazardPay
     {
         internal override WeaponKind Kind => WeaponKind.Handgun;
         internal override int Capacity => 11;
-        internal override float Interval => 0.20f;
-        internal override float AimFov => 52f;
-        internal override float NoiseRange => 22f;
+        internal override float Interval => Rules.PistolInterval;
+        internal override float AimFov => Rules.PistolAimFov;
+        internal override float NoiseRange => Rules.PistolNoise;
         protected override bool SharesAim => true;
         protected override bool CanReload(int spare) => Rules.PistolCanReload(Rounds, spare);
 
         internal override List<HitInfo> HostShoot(PlayerControllerB shooter, Vector3 origin, Vector3 dir, bool aimed)
         {
             // Tighter spread when aimed.
-            Vector3 spread = Hits.Spread(dir, aimed ? 0.4f : 1.5f);
-            return Hits.Bullet(this, shooter, origin, spread, 60f, 1, 20);
+            Vector3 spread = Hits.Spread(dir, aimed ? Rules.PistolAimSpread : Rules.PistolHipSpread);
+            return Hits.Bullet(this, shooter, origin, spread, Rules.PistolRange, Rules.PistolForce, Rules.PistolPlayerDamage);
         }
 
         internal override float HostReloadSeconds(int spare)
         {
             // 0 seconds when no reload is possible with the spare rounds.
             if (!Rules.PistolCanReload(Rounds, spare)) return 0f;
-            return Rounds > 0 ? 1.5f : 1.9f;   // short tactical (top-up) vs long reload (out of ammo)
+            return Rounds > 0 ? Rules.PistolReload : Rules.PistolReloadEmpty;   // short tactical (top-up) vs long reload (out of ammo)
         }
 
         internal override void HostFinishReload(PlayerControllerB holder)

@@ -8,10 +8,10 @@ namespace HazardPay;
 public class PumpItem : GunItem
 {
     internal override WeaponKind Kind => WeaponKind.Pump;
-    internal override int Capacity => 6;
-    internal override float Interval => 0.9f;
-    internal override float AimFov => 56f;
-    internal override float NoiseRange => 30f;
+    internal override int Capacity => Rules.PumpTube;
+    internal override float Interval => Rules.PumpInterval;
+    internal override float AimFov => Rules.PumpAimFov;
+    internal override float NoiseRange => Rules.PumpNoise;
     protected override bool LongGun => true;
     protected override bool SteppedReload => true;
     /// <summary>
@@ -36,7 +36,7 @@ public class PumpItem : GunItem
     protected override void AfterShot(ulong shooter, bool mine)
     {
         var local = LocalPlayer;
-        if (local != null && !local.isPlayerDead && Vector3.Distance(local.transform.position, transform.position) < 8f)
+        if (local != null && !local.isPlayerDead && Vector3.Distance(local.transform.position, transform.position) < Rules.PumpEarsRingDistance)
         {
             HUDManager.Instance?.ShakeCamera(ScreenShakeType.Big);
             // The 16 s gate keeps rapid fire from restarting the ringing. Bystanders get 0.6,
@@ -47,15 +47,15 @@ public class PumpItem : GunItem
         // With no shell left, both the pump animation and the rack sound are skipped.
         if (Rounds > 0)
         {
-            Anim?.Trigger("Pump");
+            Anim?.Trigger(WeaponAnim.Pump);
             StartCoroutine(Rack());
         }
     }
 
     internal override void AnimReloadStep(WeaponAnim a, bool first, bool empty, float seconds)
     {
-        if (first) a.Trigger(empty ? "ReloadEmpty" : "Reload");
-        a.Trigger("ShellIn");
+        if (first) a.Trigger(empty ? WeaponAnim.ReloadEmpty : WeaponAnim.Reload);
+        a.Trigger(WeaponAnim.ShellIn);
     }
 
     private static IEnumerator EarsRing(float severity)

@@ -111,7 +111,7 @@ internal static class RailMeter
         {
             // Length is the remaining lockout over 4, so the bar shrinks as it clears. Anything of
             // 4 or more shows full.
-            float lf = Mathf.Clamp01(lockLeft / 4f);
+            float lf = Mathf.Clamp01(lockLeft / Rules.RailOverheatLockout);
             _heatFill.sizeDelta = new Vector2(W * lf, _heatFill.sizeDelta.y);
             // t × 4 ping-pongs over 0 to 1 to 0, giving one red-to-dark cycle every 0.5 s.
             _heatImg.color = Color.Lerp(Red, new Color(0.35f, 0.05f, 0.03f), Mathf.PingPong(t * 4f, 1f));

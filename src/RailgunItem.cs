@@ -10,10 +10,10 @@ public class RailgunItem : GunItem
     private const byte FlagCharging = 2;
 
     internal override WeaponKind Kind => WeaponKind.Railgun;
-    internal override int Capacity => 4;
-    internal override float Interval => 2.5f;
-    internal override float AimFov => 58f;
-    internal override float NoiseRange => 50f;
+    internal override int Capacity => Rules.RailShotsPerCharge;
+    internal override float Interval => Rules.RailCooldown;
+    internal override float AimFov => Rules.RailAimFov;
+    internal override float NoiseRange => Rules.RailNoise;
     protected override bool LongGun => true;
 
     private bool _charging;
@@ -84,14 +84,14 @@ public class RailgunItem : GunItem
             if (SinceLocalShot < Interval) return;
             _charging = true;
             _chargeStart = Time.time;
-            Net.SendPose(this, PoseFlags()); Noise(25f, 0.6f);
+            Net.SendPose(this, PoseFlags()); Noise(Rules.RailChargeNoise, 0.6f);
             RefreshTips();
         }
         else
         {
             if (!_charging) return;
             // Only a full 1.25 s charge fires. An earlier release just cancels.
-            if (Time.time - _chargeStart >= 1.25f) TryFire();
+            if (Time.time - _chargeStart >= Rules.RailChargeSeconds) TryFire();
             EndCharge();
         }
     }
@@ -110,9 +110,9 @@ public class RailgunItem : GunItem
         if (p.isPlayerDead || p.inSpecialInteractAnimation || p.isClimbingLadder) { EndCharge(); return; }
         // 4.25 s is the 1.25 s charge plus the 3 s heat ramp, which is where MeterHeat reaches 1.
         // The local lock applies at once, and the host decides the shot cost.
-        if (Time.time - _chargeStart >= 4.25f)
+        if (Time.time - _chargeStart >= Rules.RailChargeSeconds + Rules.RailOverheatAfter)
         {
-            _lockUntil = Time.time + 4f;
+            _lockUntil = Time.time + Rules.RailOverheatLockout;
             EndCharge();
             Net.RequestOverheat(this);
         }
@@ -132,7 +132,7 @@ public class RailgunItem : GunItem
         bool c = (flags & FlagCharging) != 0;
         // Only the first charging pose starts the clock, so a later pose, such as an aim toggle,
         // does not reset it.
-        if (c && _othersChargeSince < 0) { _othersChargeSince = Time.time; Noise(25f, 0.6f); }
+        if (c && _othersChargeSince < 0) { _othersChargeSince = Time.time; Noise(Rules.RailChargeNoise, 0.6f); }
         if (!c) _othersChargeSince = -1f;
         if (Net.IsHost)
             _hostChargeSince = c ? (_hostChargeSince < 0 ? Time.time : _hostChargeSince) : -1f;
@@ -170,7 +170,7 @@ public class RailgunItem : GunItem
     /// <summary>
     /// Each shot costs a quarter of the battery, and the next shot needs a fresh charge.
     /// </summary>
-    internal override void HostAfterShot() { base.HostAfterShot(); Charge -= 0.25f; _hostChargeSince = -1f; }
+    internal override void HostAfterShot() { base.HostAfterShot(); Charge -= Rules.RailShotCost; _hostChargeSince = -1f; }
     internal override float HostReloadSeconds(int spare) => 0;
     internal override void HostFinishReload(PlayerControllerB holder) { }
 
@@ -182,18 +182,18 @@ public class RailgunItem : GunItem
     {
         // Refused while already locked, so a repeated request costs a shot only once.
         if (Rounds <= 0 || Time.time < _hostLockUntil) return false;
-        Charge -= 0.25f;
-        _hostLockUntil = Time.time + 4f;
+        Charge -= Rules.RailShotCost;
+        _hostLockUntil = Time.time + Rules.RailOverheatLockout;
         _hostChargeSince = -1f;
         return true;
     }
 
     internal void OnOverheated()
     {
-        _lockUntil = Time.time + 4f;
+        _lockUntil = Time.time + Rules.RailOverheatLockout;
         _othersChargeSince = -1f;
         if (_charging) EndCharge();
-        Anim?.Trigger("Overheat");
+        Anim?.Trigger(WeaponAnim.Overheat);
         PlayOneShot(GunSounds.ReloadStart, 1f);
         if (IsLocalHolder)
             HUDManager.Instance?.DisplayTip(Catalog.Name(Kind), "Overheated! Don't hold a full charge.", true, false, "LC_Tip1");
@@ -203,7 +203,7 @@ public class RailgunItem : GunItem
     internal override void ShotVisuals(Vector3 origin, List<HitInfo> hits)
     {
         // every body lights up, only the end of the run is a blast
-        for (int i = 0; i < hits.Count; i++) { Effects.Impact(hits[i]); if (hits[i].Kind == 0 || i == hits.Count - 1) RailFx.Impact(hits[i].Point, hits[i].Normal, hits[i].Kind == 0); }
+        for (int i = 0; i < hits.Count; i++) { Effects.Impact(hits[i]); if (hits[i].Kind == HitInfo.World || i == hits.Count - 1) RailFx.Impact(hits[i].Point, hits[i].Normal, hits[i].Kind == HitInfo.World); }
         if (hits.Count > 0) RailFx.Beam(Ads.Shown(this, MuzzlePosition), hits[^1].Point);
     }
 
@@ -217,7 +217,7 @@ public class RailgunItem : GunItem
             float since = ChargeSince;
             if (since < 0 || playerHeldBy == null || isPocketed) return 0f;
             // Heat starts after full charge and climbs over 3 s. Holding for 2.75 s gives 0.5.
-            return Mathf.Clamp01((Time.time - since - 1.25f) / 3f);
+            return Mathf.Clamp01((Time.time - since - Rules.RailChargeSeconds) / Rules.RailOverheatAfter);
         }
     }
     internal float LockLeft => Mathf.Max(0, _lockUntil - Time.time);
@@ -265,7 +265,7 @@ public class RailgunItem : GunItem
     private void HeatGlow(float heat)
     {
         // The lock glow fades over the 4 s lock and is capped at 0.9 of full.
-        float locked = LockLeft > 0 ? Mathf.Clamp01(LockLeft / 4f) : 0f;
+        float locked = LockLeft > 0 ? Mathf.Clamp01(LockLeft / Rules.RailOverheatLockout) : 0f;
         float level = Mathf.Max(heat, locked * 0.9f);
         if (_glow == null)
         {
@@ -330,15 +330,15 @@ public class RailgunItem : GunItem
         if (since < 0 || playerHeldBy == null || isPocketed) return -1f;
         // Returns -1 when nobody is charging or the weapon is pocketed or unheld. Otherwise it
         // ramps 0..1 over 1.25 s.
-        return Mathf.Clamp01((Time.time - since) / 1.25f);
+        return Mathf.Clamp01((Time.time - since) / Rules.RailChargeSeconds);
     }
 
     internal override void UpdateAnim(WeaponAnim a)
     {
         base.UpdateAnim(a);
         float lvl = ChargeLevel();
-        a.Bool("Charging", lvl >= 0);
+        a.Bool(WeaponAnim.Charging, lvl >= 0);
         // Floored at 0 so the idle -1 never reaches the animator.
-        a.Float("Charge", Mathf.Max(0f, lvl));
+        a.Float(WeaponAnim.Charge, Mathf.Max(0f, lvl));
     }
 }

@@ -56,7 +56,7 @@ internal static class Settings
             // Rack price and the safety flag are read only if bytes remain. A payload that ends
             // after the ammo prices gives a rack price of 150 and leaves the safety flag false.
             if (r.Length - r.Position >= 4) r.ReadValueSafe(out v.RackPrice);
-            else v.RackPrice = 150;
+            else v.RackPrice = Plugin.DefaultRackPrice;
             if (r.Position < r.Length) r.ReadValueSafe(out v.GunsStartWithSafetyOff);
             return v;
         }

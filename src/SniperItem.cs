@@ -7,10 +7,10 @@ namespace HazardPay;
 public class SniperItem : GunItem
 {
     internal override WeaponKind Kind => WeaponKind.Sniper;
-    internal override int Capacity => 5;
-    internal override float Interval => 1.2f;
-    internal override float AimFov => 20f;
-    internal override float NoiseRange => 45f;
+    internal override int Capacity => Rules.SniperMag;
+    internal override float Interval => Rules.SniperInterval;
+    internal override float AimFov => Rules.SniperAimFov;
+    internal override float NoiseRange => Rules.SniperNoise;
     protected override bool LongGun => true;
     protected override bool SteppedReload => true;
     protected override bool SharesAim => true;
@@ -18,15 +18,15 @@ public class SniperItem : GunItem
     /// Scales 0.35 by the setting relative to 0.75. A setting of 0.75 gives 0.35 and 1.5 gives 0.7,
     /// clamped to 0.1..1.
     /// </summary>
-    protected override float AimSensitivity => Mathf.Clamp(0.35f * Plugin.ScopeSensitivity.Value / 0.75f, 0.1f, 1f);
-    protected override float AimWalk => 0.6f;
+    protected override float AimSensitivity => Mathf.Clamp(Rules.SniperAimSensitivity * Plugin.ScopeSensitivity.Value / 0.75f, 0.1f, 1f);
+    protected override float AimWalk => Rules.SniperAimWalk;
     protected override bool CanReload(int spare) => Rules.SniperStep(Rounds, spare).seconds > 0;
 
     internal override List<HitInfo> HostShoot(PlayerControllerB shooter, Vector3 origin, Vector3 dir, bool aimed)
     {
         // Hip shots are spread by 3; only aimed shots go straight.
-        var d = aimed ? dir : Hits.Spread(dir, 3f);
-        return Hits.Bullet(this, shooter, origin, d, 200f, 7, 100);
+        var d = aimed ? dir : Hits.Spread(dir, Rules.SniperHipSpread);
+        return Hits.Bullet(this, shooter, origin, d, Rules.SniperRange, Rules.SniperForce, Rules.SniperPlayerDamage);
     }
 
     internal override float HostReloadSeconds(int spare) => Rules.SniperStep(Rounds, spare).seconds;
@@ -41,15 +41,15 @@ public class SniperItem : GunItem
 
     protected override void AfterShot(ulong shooter, bool mine)
     {
-        if (Rounds > 0) Anim?.Trigger("Bolt");
+        if (Rounds > 0) Anim?.Trigger(WeaponAnim.Bolt);
     }
 
     internal override void AnimReloadStep(WeaponAnim a, bool first, bool empty, float seconds)
     {
-        if (first) a.Trigger(empty ? "ReloadEmpty" : "Reload");
+        if (first) a.Trigger(empty ? WeaponAnim.ReloadEmpty : WeaponAnim.Reload);
         // A clip goes in only when the magazine is empty and the step lasts at least 2.39 s.
         // Otherwise single rounds go in.
-        a.Trigger(empty && seconds >= 2.39f ? "ClipIn" : "RoundIn");
+        a.Trigger(empty && seconds >= 2.39f ? WeaponAnim.ClipIn : WeaponAnim.RoundIn);
     }
 
     private GameObject _glint;
