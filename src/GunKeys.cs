@@ -123,6 +123,6 @@ internal class GunInputs : LcInputActions
     [InputAction("<Keyboard>/q", Name = "Gun safety")]
     public InputAction Safety { get; set; }
 
-    [InputAction("<Keyboard>/r", Name = "Reload gun")]
+    [InputAction(GunKeys.DefaultReload, Name = "Reload gun")]
     public InputAction Reload { get; set; }
 }

@@ -51,7 +51,7 @@ internal static class GunRack
         // Netcode matches network prefabs between host and clients by this hash, so it is set from
         // a fixed string. Every peer then computes the same id for a prefab built at runtime.
         typeof(NetworkObject).GetField("GlobalObjectIdHash", AccessTools.all)
-            .SetValue(identity, Registry.StableHash("prirovan.jalritor.HP_GunRack"));
+            .SetValue(identity, Registry.StableHash(PluginInfo.Guid + ".HP_GunRack"));
 
         var parent = rack.AddComponent<AutoParentToShip>();
         parent.overrideOffset = true;

@@ -16,9 +16,9 @@ namespace HazardPay;
 /// </summary>
 [BepInDependency("evaisa.lethallib")]
 [BepInDependency("com.rune580.LethalCompanyInputUtils", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("daniel.lethalcompany.modmenu", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("meow.ModelReplacementAPI", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("daniel.lethalcompany.newship", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(MenuHooks.ModMenuGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ModelReplacementAds.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RackHulls.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInPlugin(PluginInfo.Guid, PluginInfo.Name, PluginInfo.Version)]
 public class Plugin : BaseUnityPlugin
 {
@@ -58,10 +58,10 @@ public class Plugin : BaseUnityPlugin
         // since only a stored middle-mouse value is changed.
         bool pre0114 = !Version.TryParse(prior, out var v) || v < new Version(0, 1, 14);
 
-        ReloadKey = Config.Bind("Keys (without InputUtils)", "Reload key", "<Keyboard>/r",
+        ReloadKey = Config.Bind("Keys (without InputUtils)", "Reload key", GunKeys.DefaultReload,
             "Reloads a gun. Input System path. Only used when LethalCompany InputUtils isn't installed; with it, rebind in the game's Controls menu.");
         // This must follow the Bind, because it tests the value loaded from the file.
-        if (pre0114 && ReloadKey.Value == "<Mouse>/middleButton") ReloadKey.Value = "<Keyboard>/r";
+        if (pre0114 && ReloadKey.Value == "<Mouse>/middleButton") ReloadKey.Value = GunKeys.DefaultReload;
 
         RackPrice = Config.Bind("Store (host)", "Gun rack price", DefaultRackPrice, "Credits for the ship's wall-mounted gun rack.");
         // Clients get the new rack price as soon as the host changes it.
@@ -114,14 +114,14 @@ public class Plugin : BaseUnityPlugin
         RackHulls.Register(_harmony);
         // Soft dependencies only affect load order. Hooks into them are registered only when the
         // plugin is actually present.
-        if (Chainloader.PluginInfos.ContainsKey("meow.ModelReplacementAPI"))
+        if (Chainloader.PluginInfos.ContainsKey(ModelReplacementAds.Guid))
         {
             ModelReplacementAds.Register(_harmony);
         }
         Assets.Load();
         Compat.Detect();
         // Menu hooks are registered only when the mod menu is loaded.
-        if (Chainloader.PluginInfos.ContainsKey("daniel.lethalcompany.modmenu"))
+        if (Chainloader.PluginInfos.ContainsKey(MenuHooks.ModMenuGuid))
         {
             MenuHooks.Register();
         }

@@ -111,7 +111,7 @@ namespace HazardPay
             // The private field is written by reflection. The same name always yields the same
             // hash, so two prefabs with equal names would collide.
             AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash")
-                .SetValue(ni, StableHash("prirovan.jalritor." + name));
+                .SetValue(ni, StableHash(PluginInfo.Guid + "." + name));
 
             // The item's own AudioSource takes the template's settings, heard at least 40 units away.
             var ta = template.GetComponent<AudioSource>();
