@@ -74,35 +74,35 @@ internal static class SharedKeyPatches
     }
 
     [HarmonyPatch("ItemSecondaryUse_performed"), HarmonyPrefix]
-    static bool ItemSecondaryUseperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool ItemSecondaryUsePerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("ItemTertiaryUse_performed"), HarmonyPrefix]
-    static bool ItemTertiaryUseperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool ItemTertiaryUsePerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("QEItemInteract_performed"), HarmonyPrefix]
-    static bool QEItemInteractperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool QEItemInteractPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("InspectItem_performed"), HarmonyPrefix]
-    static bool InspectItemperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool InspectItemPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("Interact_performed"), HarmonyPrefix]
-    static bool Interactperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool InteractPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("Discard_performed"), HarmonyPrefix]
-    static bool Discardperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool DiscardPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("UseUtilitySlot_performed"), HarmonyPrefix]
-    static bool UseUtilitySlotperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool UseUtilitySlotPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("ActivateItem_performed"), HarmonyPrefix]
-    static bool ActivateItemperformed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool ActivateItemPerformed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     /// <summary>
@@ -110,15 +110,15 @@ internal static class SharedKeyPatches
     /// vanilla item either.
     /// </summary>
     [HarmonyPatch("ActivateItem_canceled"), HarmonyPrefix]
-    static bool ActivateItemcanceled(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool ActivateItemCanceled(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("Emote1_performed"), HarmonyPrefix]
-    static bool Emote1performed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool Emote1Performed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 
     [HarmonyPatch("Emote2_performed"), HarmonyPrefix]
-    static bool Emote2performed(GameNetcodeStuff.PlayerControllerB __instance,
+    static bool Emote2Performed(GameNetcodeStuff.PlayerControllerB __instance,
         InputAction.CallbackContext context) => Allow(__instance, context);
 }
 
