@@ -37,10 +37,9 @@ namespace HolidayShared
         // borrows the real year, which is what putting a date in this box actually means.
         internal static DateTime Today(string testDate, DateTime now, out bool overridden)
         {
-            DateTime day;
             // Text that doesn't parse counts as no test date, so the real date is used and
             // `overridden` comes back false.
-            overridden = TryParse(testDate, now, out day);
+            overridden = TryParse(testDate, now, out DateTime day);
             return overridden ? day : now.Date;
         }
 
